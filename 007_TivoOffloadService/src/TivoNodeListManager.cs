@@ -24,7 +24,7 @@ namespace TivoOffloadService
         {
             foreach (TivoNode tn in nodes)
             {
-                if (tn.platform == TivoNode.Platform.PLATFORM_TCD)
+                if (tn.platform == TivoNode.TivoPlatformType.TIVO)
                 {
                     string url = String.Format("https://{0}/TiVoConnect?Command=ResetServer", tn.ip.ToString());
                     try
@@ -35,7 +35,7 @@ namespace TivoOffloadService
                         ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, (RemoteCertificateValidationCallback)delegate(object rcvcsender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                         {
                             HttpWebRequest tivoRequest = rcvcsender as HttpWebRequest;
-                            return sslPolicyErrors == SslPolicyErrors.None || (tivoRequest != null && nodes.Exists(delegate(TivoNode node) { return node.platform == TivoNode.Platform.PLATFORM_TCD && node.ip != null && node.ip.ToString() == tivoRequest.Address.Host; }));
+                            return sslPolicyErrors == SslPolicyErrors.None || (tivoRequest != null && nodes.Exists(delegate(TivoNode node) { return node.platform == TivoNode.TivoPlatformType.TIVO && node.ip != null && node.ip.ToString() == tivoRequest.Address.Host; }));
                         });
                         CredentialCache cache = new CredentialCache();
                         cache.Add(new Uri(url), "Digest", new NetworkCredential(TivoCommon.TivoCommon.tivoUserName, TivoCommon.TivoCommon.mak));
@@ -77,7 +77,7 @@ namespace TivoOffloadService
             {
                 foreach (TivoNode tn in nodes)
                 {
-                    if (tn.platform == TivoNode.Platform.PLATFORM_TCD)
+                    if (tn.platform == TivoNode.TivoPlatformType.TIVO)
                     {
                         tn.MakWasUpdated();
                     }
@@ -91,7 +91,7 @@ namespace TivoOffloadService
             {
                 foreach (TivoNode tn in nodes)
                 {
-                    if (tn.platform == TivoNode.Platform.PLATFORM_TCD)
+                    if (tn.platform == TivoNode.TivoPlatformType.TIVO)
                     {
                         tn.TerminateJobQueue();
                     }
@@ -128,7 +128,7 @@ namespace TivoOffloadService
             List<TivoCommon.CopyState> states = new List<TivoCommon.CopyState>();
             foreach (TivoNode node in nodes)
             {
-                if (node.platform == TivoNode.Platform.PLATFORM_TCD)
+                if (node.platform == TivoNode.TivoPlatformType.TIVO)
                 {
                     states.AddRange(node.GetAllJobStates());
                 }
@@ -166,7 +166,7 @@ namespace TivoOffloadService
                 {
                     nodes.Add(tn);
                     log.Debug("found a new tivo node: " + tn.name + ", type = " + tn.str_platform + " id = " + tn.identity);
-                    if (tn.platform == TivoNode.Platform.PLATFORM_TCD)
+                    if (tn.platform == TivoNode.TivoPlatformType.TIVO)
                     {
                         tn.Initialize();
                     }

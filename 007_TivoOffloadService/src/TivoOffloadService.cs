@@ -263,7 +263,7 @@ namespace TivoOffloadService
                 TivoNodeListManager.GetInstance().ManageDiscoveredNode(node);
                 udpListener.Close();
 
-                if (node.platform == TivoNode.Platform.PLATFORM_TCD)
+                if (node.platform == TivoNode.TivoPlatformType.TIVO)
                 {
                     ///We only need to check the MAK when we get a TCD response
                     ///

@@ -26,18 +26,18 @@ namespace TivoOffloadService
         {
             // The port numbers must match those in CloseFirewall, or closing leaves ports open.
             FirewallCfg.openPort(TivoCommon.TivoCommon.GetServiceName(), 2190,
-                            FirewallCfg.FW_IP_PROTOCOL.FW_IP_PROTOCOL_UDP);
+                            FirewallCfg.FW_IP_PROTOCOL.UDP);
             FirewallCfg.openPort(TivoCommon.TivoCommon.GetServiceName(), 8090,
-                            FirewallCfg.FW_IP_PROTOCOL.FW_IP_PROTOCOL_TCP);
+                            FirewallCfg.FW_IP_PROTOCOL.TCP);
         }
         //close the firewall
         public static void CloseFirewall()
         {
             //close ports that were opened by service
             FirewallCfg.removePort(2190,
-                FirewallCfg.FW_IP_PROTOCOL.FW_IP_PROTOCOL_UDP);
+                FirewallCfg.FW_IP_PROTOCOL.UDP);
             FirewallCfg.removePort(8090,
-                FirewallCfg.FW_IP_PROTOCOL.FW_IP_PROTOCOL_TCP);
+                FirewallCfg.FW_IP_PROTOCOL.TCP);
         }
         #endregion
         // Update the Shared MAK stored in the registry

@@ -5,6 +5,13 @@ using System.Windows.Forms;
 namespace HPCommon
 {
     /// <summary>
+    /// The push button of the server's dialogs.
+    /// </summary>
+    public class HPButton : Button
+    {
+    }
+
+    /// <summary>
     /// Holds two border colors and four fill colors for one button appearance.
     /// </summary>
     public struct ButtonColors
