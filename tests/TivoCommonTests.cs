@@ -15,7 +15,7 @@ namespace Tests
             string dir = Path.Combine(Path.GetTempPath(), "tivotest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, "show.tivo");
-            TivoFileWriter.Write(path, TivoFileWriter.PublicXml("Nova &amp; Co", "Deep Sea", 12, "SH0001", "2009-08-05T01:00:00Z"), 1000);
+            DvrStandIn.SampleRecording.Write(path, DvrStandIn.SampleRecording.PublicXml("Nova &amp; Co", "Deep Sea", 12, "SH0001", "2009-08-05T01:00:00Z"), 1000);
 
             TivoError error;
             LocalFile file = new LocalFile(path, out error);
@@ -35,7 +35,7 @@ namespace Tests
             Assert.Contains(path, file.ToString());
 
             string secretOnly = Path.Combine(dir, "secret.tivo");
-            TivoFileWriter.Write(secretOnly, null, 100);
+            DvrStandIn.SampleRecording.Write(secretOnly, null, 100);
             new LocalFile(secretOnly, out error);
             Assert.Equal(TivoError.TIVO_NO_INFO, error);
             new LocalFile(Path.Combine(dir, "missing.tivo"), out error);

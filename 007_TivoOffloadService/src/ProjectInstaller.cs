@@ -106,7 +106,7 @@ namespace TivoOffloadService
         {
             try
             {
-                RegistryHelper.DeleteKeyRecursive("Software\\MellaDor\\HP MediaSmart Server\\TivoOffload");
+                RegistryHelper.DeleteKeyRecursive("Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload");
             }
             catch (Exception ex)
             {

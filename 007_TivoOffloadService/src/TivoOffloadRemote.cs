@@ -117,7 +117,7 @@ namespace TivoOffloadService
             // This reads the stored (encrypted) registry value, so only presence is tested, not
             // whether it decrypts.
             string mak = (string)HPCommon.RegistryHelper.GetStringValue(
-                "Software\\Example Vendor\\Example Media Server\\TivoOffload",
+                "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
                 "MediaAccessKey", (string)null);
             return ((mak != null) && (mak.Length > 0));
         }
@@ -126,7 +126,7 @@ namespace TivoOffloadService
         {
             // Returns the encrypted form as stored, or null when absent; it is not decrypted here.
             return (string)HPCommon.RegistryHelper.GetStringValue(
-                "Software\\Example Vendor\\Example Media Server\\TivoOffload",
+                "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
                 "MediaAccessKey", (string)null);
         }
 

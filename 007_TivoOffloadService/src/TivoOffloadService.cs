@@ -146,7 +146,7 @@ namespace TivoOffloadService
             UdpClient sendUDP = new UdpClient(0);  // create absolutely anonymous sender
             /// Encode the data we want to know.
             Byte[] sendBytes = Encoding.ASCII.GetBytes(strPacket);
-            IPAddress broadcastAddress = IPAddress.Broadcast;//<-- 255.255.255.255
+            IPAddress broadcastAddress = TivoUtilities.GetBeaconAddress() ?? IPAddress.Broadcast;//<-- 255.255.255.255 unless BeaconAddress is set
             IPEndPoint endPoint = new IPEndPoint(broadcastAddress, 2190);
             sendUDP.Connect(endPoint);
             sendUDP.EnableBroadcast = true;
@@ -254,7 +254,6 @@ namespace TivoOffloadService
                 udpListener = new UdpClient(RecvUDP);
                 udpListener.EnableBroadcast = true;
                 receiveBytes = null;
-                udpListener.Receive(ref tivoSender);
                 receiveBytes = udpListener.Receive(ref tivoSender);
                 string TivoResponse = Encoding.ASCII.GetString(receiveBytes);
 

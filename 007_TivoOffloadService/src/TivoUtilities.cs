@@ -64,14 +64,28 @@ namespace TivoOffloadService
             }
 
             RegistryHelper.SetStringValue(
-                "Software\\Example Vendor\\Example Media Server\\TivoOffload",
+                "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
                 "TivoIdentString", serverID);
             return serverID;
         }
 
-        //returns the IPAddress of this host machine
+        // The BeaconAddress setting, or null when unset: the service then listens for beacons
+        // on that address and sends its own beacon to it.
+        public static IPAddress GetBeaconAddress()
+        {
+            string beacon = RegistryHelper.GetStringValue(
+                "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload", "BeaconAddress", null);
+            return string.IsNullOrEmpty(beacon) ? null : IPAddress.Parse(beacon);
+        }
+
+        //returns the IPAddress of this host machine, or the BeaconAddress setting when it is set
         public static System.Net.IPAddress GetMyIPAddress()
         {
+            IPAddress beacon = GetBeaconAddress();
+            if (beacon != null)
+            {
+                return beacon;
+            }
             string hostName = Dns.GetHostName();
             IPHostEntry ips = Dns.GetHostEntry(hostName);
             foreach (IPAddress ip in ips.AddressList)
@@ -93,7 +107,7 @@ namespace TivoOffloadService
         public static string ReadMAKFromRegistry()
         {
             string cryptedMAK = (string)RegistryHelper.GetStringValue(
-            "Software\\Example Vendor\\Example Media Server\\TivoOffload",
+            "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
             "MediaAccessKey", string.Empty);
             return RegRead(cryptedMAK);
         }
@@ -102,7 +116,7 @@ namespace TivoOffloadService
         {
             string strCryptedMAK = RegWrite(unencryptedMAK);
             RegistryHelper.SetStringValue(
-                "Software\\Example Vendor\\Example Media Server\\TivoOffload",
+                "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
                 "MediaAccessKey", strCryptedMAK);
         }
 

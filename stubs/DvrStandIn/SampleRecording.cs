@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace Tests
+// Part of the DVR stand-in: writes sample .tivo recordings for a run or a test.
+namespace DvrStandIn
 {
     /// <summary>
-    /// Writes small .tivo files: the 16-byte header, then the chunks, then some video bytes.
+    /// Writes small .tivo files: the 16-byte header, then the chunks (an encrypted one, then the
+    /// public XML unless it is null), then pseudo-random video bytes.
     /// </summary>
-    public static class TivoFileWriter
+    public static class SampleRecording
     {
         public static string PublicXml(string title, string episode, int number, string seriesId, string time)
         {
