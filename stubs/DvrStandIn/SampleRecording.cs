@@ -15,7 +15,7 @@ namespace DvrStandIn
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><TvBusMarshalledStruct:TvBusEnvelope xmlns:TvBusMarshalledStruct=\"http://tivo.com/developer/xml/idl/TvBusMarshalledStruct\">" +
                 "<showing><program><title>" + title + "</title><episodeTitle>" + episode + "</episodeTitle>" +
-                "<description>About " + episode + "</description>" + (number >= 0 ? "<episodeNumber>" + number + "</episodeNumber>" : "") +
+                "<description>About " + episode + "</description>" + (number >= 0 ? "<episodeNumber>" + number + "</episodeNumber>" : "") + "<isEpisode>true</isEpisode>" +
                 "<series><uniqueId>" + seriesId + "</uniqueId><seriesTitle>" + title + "</seriesTitle></series></program>" +
                 "<channel><displayMajorNumber>702</displayMajorNumber><callsign>KQED</callsign></channel>" +
                 "<time>" + time + "</time><duration>PT30M</duration><tvRating value=\"4\">x4</tvRating></showing>" +
