@@ -1,7 +1,11 @@
 #!/usr/bin/env bash
-# Builds the solution and runs the tests under Mono, with a registry of the run's own.
+# Builds the solution and runs the tests under Mono, with a registry of the run's own; the
+# wizard test needs a display, so without one the tests run under Xvfb.
 set -eu
 cd "$(dirname "$0")"
+if [ -z "${DISPLAY:-}" ]; then
+    exec xvfb-run -a "$0" "$@"
+fi
 mkdir -p run/registry
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$PWD/run/registry"
 dotnet test TivoOffload.slnx "$@" 2>&1 | tee run/test.log

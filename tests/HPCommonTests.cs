@@ -25,7 +25,6 @@ namespace Tests
 
             AppStatusAccess run = new AppStatusAccess("test", file);
             run.RecordStatus("copied 3 files");
-            run.WriteCurStatus();
             run.RecordFinalStatus("backup");
             AppStatusAccess read = new AppStatusAccess("test", file);
             read.ReadStatusFile();

@@ -65,6 +65,7 @@ namespace HPCommon {
             m_curStatus = StatusVal.StatusSuccess;
             m_thisRunMessages = new ArrayList();
             m_thisRunExtras = new ArrayList();
+            m_lastRunExtras = new ArrayList();
             m_thisError = null;
             m_thisStartDate = DateTime.Now;
         }
