@@ -71,23 +71,31 @@ namespace Tests
             Assert.Equal(CustomIcon.CAUTION, CustomIcon.expiring);
         }
     
+        private static bool served;
+
+        /// <summary>
+        /// Serves the service's remote interface once for the whole test run: a type is served
+        /// under its name once per process.
+        /// </summary>
+        internal static void ServeRemoteInterface()
+        {
+            if (!served)
+            {
+                TivoCommon.TivoCommon.EnableRemoteServiceAccess(typeof(TivoOffloadService.TivoOffloadRemote));
+                served = true;
+            }
+        }
+
         [Fact]
         public void ClientProxyReachesTheServedRemoteInterface()
         {
             TivoCommon.TivoCommon.outputDir = "/srv/recorded";
-            TivoCommon.TivoCommon.EnableRemoteServiceAccess(typeof(TivoOffloadService.TivoOffloadRemote));
-            try
-            {
-                RemoteInterface ri = TivoCommon.TivoCommon.GetTivoRemoteControl();
-                Assert.Equal("/srv/recorded", ri.GetOutputDir());
-                TivoError error;
-                Assert.Empty(ri.GetNowPlaying("no-such-dvr", out error));
-                Assert.Equal(TivoError.GeneralError, error);
-            }
-            finally
-            {
-                TivoCommon.TivoCommon.DisableRemoteServiceAccess();
-            }
+            ServeRemoteInterface();
+            RemoteInterface ri = TivoCommon.TivoCommon.GetTivoRemoteControl();
+            Assert.Equal("/srv/recorded", ri.GetOutputDir());
+            TivoError error;
+            Assert.Empty(ri.GetNowPlaying("no-such-dvr", out error));
+            Assert.Equal(TivoError.GeneralError, error);
         }
     }
 }

@@ -144,9 +144,9 @@ namespace TivoPublisher
 
 			XmlElement el = resultDoc.DocumentElement;
 			XmlComment comment = resultDoc.CreateComment("Copyright © 2009 Velvito-Calmelix Development Company, L.P.");
-			// Placed after the root element, so the comment sits at document level and the root's
-			// content is unchanged.
-			resultDoc.InsertAfter(comment, el);
+			// Placed after the root element, if any, so the comment sits at document level and the
+			// root's content is unchanged.
+			resultDoc.AppendChild(comment);
 
 			resultDoc.Save(context.Response.OutputStream);
 		}
@@ -344,8 +344,8 @@ namespace TivoPublisher
 			int returnedShowCount = 0;
 			int startIndex = 0;
 
-			string details=string.Empty;
-			string recurse=string.Empty;
+			TivoPublishHelper.Details details=TivoPublishHelper.Details.Basic;
+			bool recurse=false;
 
 			try
 			{

@@ -37,7 +37,7 @@ namespace TivoConsoleAddIn
 			try {
 				// A missing value falls back to empty and reads as false. The DATAVAULT match is
 				// case-sensitive, and any registry error also means not Data Vault.
-				String mspfamily = RegistryHelper.GetStringValue(@"Software\Hewlett-Packard\HP MediaSmart Server", "Platform", "");
+				String mspfamily = RegistryHelper.GetStringValue(@"Software\MellaDor\HP MediaSmart Server", "Platform", "");
 				return mspfamily.Contains("DATAVAULT");
 			} catch (Exception) {
 				return false;
