@@ -12,13 +12,6 @@ namespace Tests
 {
     public class CopyTests
     {
-        private static string NewFolder()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "copytest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         private static RemoteFile Recording(string dvr, string title, string url)
         {
             return new RemoteFile(new TivoDvr { Id = dvr }) { Title = title, ContentUrl = url, CaptureDate = new DateTime(2009, 8, 5) };
@@ -27,12 +20,12 @@ namespace Tests
         [Fact]
         public void RecordingIsCopiedFromTheDvrIntoTheOutputFolder()
         {
-            string dvrFolder = NewFolder();
+            string dvrFolder = HPCommonTests.NewFolder();
             SampleRecording.Write(Path.Combine(dvrFolder, "nova.tivo"), SampleRecording.PublicXml("Nova", "Deep Sea", 1, "SH1", "2009-08-05T01:00:00Z"), 50000);
             new DvrServer(IPAddress.Parse("127.0.0.203"), "Den", "1234567890", dvrFolder, 0).Start();
             TivoCommon.TivoCommon.mak = "1234567890";
-            TivoCommon.TivoCommon.outputDir = NewFolder();
-            TivoCommon.TivoCommon.APP_FOLDER = NewFolder();
+            TivoCommon.TivoCommon.outputDir = HPCommonTests.NewFolder();
+            TivoCommon.TivoCommon.APP_FOLDER = HPCommonTests.NewFolder();
             TivoNode node = new TivoNode(IPAddress.Parse("127.0.0.203"), DateTime.Now) { identity = "6490203", name = "Den" };
             TivoError error;
             RemoteFile nova = node.GetNowPlayingList(out error)[0];
@@ -52,7 +45,7 @@ namespace Tests
         [Fact]
         public void QueueKeepsOrderRefusesDuplicatesAndCancels()
         {
-            TivoCommon.TivoCommon.outputDir = NewFolder();
+            TivoCommon.TivoCommon.outputDir = HPCommonTests.NewFolder();
             JobQueue queue = new JobQueue(new TivoNode());
             CopyJob first = new CopyJob(Recording("A", "One", "http://127.0.0.1/download/a?id=1"));
             CopyJob second = new CopyJob(Recording("A", "Two", "http://127.0.0.1/download/b?id=2"));
@@ -84,7 +77,7 @@ namespace Tests
             Assert.Equal(JobStatus.Waiting, CopyJob.StatusFromString("paused"));
             Assert.Equal(JobStatus.Waiting, CopyJob.StatusFromString(null));
 
-            string dir = NewFolder();
+            string dir = HPCommonTests.NewFolder();
             TivoCommon.TivoCommon.outputDir = dir;
             CopyJob job = new CopyJob(Recording("A", "One", "http://127.0.0.1/download/a?id=1"));
             string free = Path.Combine(dir, "show.tivo");
@@ -99,7 +92,7 @@ namespace Tests
         [Fact]
         public void DeleteRefusesPathsOutsideTheOutputFolder()
         {
-            string dir = NewFolder();
+            string dir = HPCommonTests.NewFolder();
             TivoCommon.TivoCommon.outputDir = Path.Combine(dir, "out");
             Directory.CreateDirectory(TivoCommon.TivoCommon.outputDir);
             string outside = Path.Combine(dir, "out2.tivo");
@@ -122,8 +115,8 @@ namespace Tests
         [Fact]
         public void CopyAnswersDvrErrors()
         {
-            TivoCommon.TivoCommon.outputDir = NewFolder();
-            TivoCommon.TivoCommon.APP_FOLDER = NewFolder();
+            TivoCommon.TivoCommon.outputDir = HPCommonTests.NewFolder();
+            TivoCommon.TivoCommon.APP_FOLDER = HPCommonTests.NewFolder();
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:18093/");
             listener.Start();

@@ -11,7 +11,7 @@ namespace Tests
 {
     public class HPCommonTests
     {
-        private static string NewFolder()
+        internal static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "hptest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);

@@ -82,13 +82,6 @@ namespace Tests
             return shows;
         }
 
-        private static string NewFolder()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "webtest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         private static HttpContext Context(string query, StringWriter output)
         {
             return new HttpContext(new HttpRequest("", "http://127.0.0.1:8090/TivoConnect", query), new HttpResponse(output));
@@ -112,7 +105,7 @@ namespace Tests
         [Fact]
         public void NowPlayingIsPagedByAnchorOffsetAndCount()
         {
-            ArrayList shows = Shows(NewFolder(), 4);
+            ArrayList shows = Shows(HPCommonTests.NewFolder(), 4);
             XmlDocument all = Container(shows, "Command=QueryContainer&Container=%2FNowPlaying");
             Assert.Equal("4", all.SelectSingleNode("/TiVoContainer/Details/TotalItems").InnerText);
             Assert.Equal("0:show 0.tivo,show 1.tivo,show 2.tivo,show 3.tivo", Names(all));
@@ -167,7 +160,7 @@ namespace Tests
         [Fact]
         public void UrlsAndParametersFollowTheRules()
         {
-            ArrayList shows = Shows(NewFolder(), 2);
+            ArrayList shows = Shows(HPCommonTests.NewFolder(), 2);
             Assert.Equal("my show.tivo", TivoPublishHelper.FileNameFromUrl("http://h:8090/Download/my%20show.tivo?Format=video/x-tivo-mpeg"));
             Assert.Equal("x.tivo", TivoPublishHelper.FileNameFromUrl("http://a/b?Container=/NowPlaying&id=http://h/TivoVideoDetails/x.tivo"));
             Assert.Equal("/Download/x.tivo", TivoPublishHelper.FileNameFromUrl("/Download/x.tivo"));
@@ -197,7 +190,7 @@ namespace Tests
         [Fact]
         public void DownloadServesTheAskedRange()
         {
-            TivoCommon.TivoCommon.outputDir = NewFolder();
+            TivoCommon.TivoCommon.outputDir = HPCommonTests.NewFolder();
             string path = Path.Combine(TivoCommon.TivoCommon.outputDir, "my show.tivo");
             SampleRecording.Write(path, SampleRecording.PublicXml("Show", "Part", 1, "SH1", "2009-08-05T01:00:00Z"), 5000);
             byte[] file = File.ReadAllBytes(path);
