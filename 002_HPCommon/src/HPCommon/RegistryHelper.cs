@@ -58,6 +58,7 @@ namespace HPCommon
         public static bool GetBoolValue(string keyPath, string valueName, bool defaultValue)
         {
             bool result;
+            int number;
             object value = GetValue(keyPath, valueName);
             if (value == null)
             {
@@ -67,7 +68,7 @@ namespace HPCommon
             {
                 return result;
             }
-            return GetIntValue(keyPath, valueName, defaultValue ? 1 : 0) != 0;
+            return Int32.TryParse(value.ToString(), out number) ? number != 0 : defaultValue;
         }
 
         public static void DeleteKeyRecursive(string keyPath)
