@@ -126,6 +126,24 @@ namespace Tests
         }
 
         [Fact]
+        public void LastChangeDateIsTheServiceOutputFolderTime()
+        {
+            TivoCommon.TivoCommon.outputDir = HPCommonTests.NewFolder();
+            DateTime written = new DateTime(2009, 8, 5, 1, 0, 0, DateTimeKind.Utc);
+            Directory.SetLastWriteTimeUtc(TivoCommon.TivoCommon.outputDir, written);
+            TivoCommonTests.ServeRemoteInterface();
+
+            // The web app runs apart from the service: only the service knows the output folder.
+            AppDomain web = AppDomain.CreateDomain("web", null, AppDomain.CurrentDomain.SetupInformation);
+            web.DoCallBack(() => AppDomain.CurrentDomain.SetData("dates",
+                Container(new ArrayList(), "Container=%2F").SelectSingleNode("/TiVoContainer/Item/Details/LastChangeDate").InnerText + " "
+                + Container(new ArrayList(), "Container=%2FNowPlaying").SelectSingleNode("/TiVoContainer/Details/LastChangeDate").InnerText));
+            string date = TivoPublishHelper.DateTimeToEpochTime(written);
+            Assert.Equal(date + " " + date, web.GetData("dates"));
+            AppDomain.Unload(web);
+        }
+
+        [Fact]
         public void CommandsAnswerFormatsServerAndErrors()
         {
             Func<string, int> status = query =>

@@ -224,17 +224,19 @@ namespace TivoPublisher
 		}
 
 		/// <summary>
-		/// Returns the output directory's last write time as epoch text; if the directory is
-		/// missing or reading it throws, the current time is used so the element is never empty.
+		/// Returns the output directory's last write time as epoch text; where this process has no
+		/// output directory, the running service's is used. If the directory is missing or reading
+		/// it throws, the current time is used so the element is never empty.
 		/// </summary>
 		private string GetTivoOutputLastChangeDate()
 		{
 			string lastChangeDate=string.Empty;
 			try
 			{
-				if (Directory.Exists(TivoCommon.TivoCommon.outputDir))
+				string outputDir = TivoCommon.TivoCommon.outputDir ?? ri.GetOutputDir();
+				if (Directory.Exists(outputDir))
 				{
-					DirectoryInfo dir = new DirectoryInfo(TivoCommon.TivoCommon.outputDir);
+					DirectoryInfo dir = new DirectoryInfo(outputDir);
 
 					lastChangeDate=TivoPublishHelper.DateTimeToEpochTime(dir.LastWriteTimeUtc);
 				}

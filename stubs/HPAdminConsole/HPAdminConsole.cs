@@ -9,7 +9,7 @@ namespace HPAdminConsole
 {
     public static class AddInConsts
     {
-        public const string ADMIN_CONSOLE_LOGGER_NAME = "HP Admin Console";
+        public const string ADMIN_CONSOLE_LOGGER_NAME = "Admin Console";
 
         public enum AddInLocation
         {
