@@ -406,7 +406,15 @@ namespace DvrStandIn
 
         private static X509Certificate2 SelfSignedCertificate()
         {
-            RSA rsa = new RSACryptoServiceProvider(2048);
+            // Mono's TLS can't use a key with a private part that begins with a zero byte: take another.
+            RSA rsa;
+            RSAParameters key;
+            do
+            {
+                rsa = new RSACryptoServiceProvider(2048);
+                key = rsa.ExportParameters(true);
+            }
+            while (Array.Exists(new[] { key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ }, part => part[0] == 0));
             X509CertificateBuilder builder = new X509CertificateBuilder(3);
             builder.SerialNumber = Guid.NewGuid().ToByteArray();
             builder.IssuerName = builder.SubjectName = "CN=TiVo DVR";
