@@ -416,7 +416,10 @@ namespace DvrStandIn
             }
             while (Array.Exists(new[] { key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ }, part => part[0] == 0));
             X509CertificateBuilder builder = new X509CertificateBuilder(3);
-            builder.SerialNumber = Guid.NewGuid().ToByteArray();
+            // The serial is written as given: a first byte from 01 to 7F keeps it a positive INTEGER in its shortest form.
+            byte[] serial = Guid.NewGuid().ToByteArray();
+            serial[0] = (byte)(serial[0] % 0x7F + 1);
+            builder.SerialNumber = serial;
             builder.IssuerName = builder.SubjectName = "CN=TiVo DVR";
             builder.NotBefore = DateTime.UtcNow.AddDays(-1);
             builder.NotAfter = DateTime.UtcNow.AddYears(1);
