@@ -49,6 +49,32 @@ namespace Tests
             Assert.Equal(AppStatusAccess.StatusVal.StatusError, read.LastRunStatus);
             Assert.Equal("disk gone", read.LastErrorMessage);
             Assert.Equal("Error", read.LastRunMessages[read.LastRunMessages.Count - 1]);
+
+            // A later error of the same run keeps it an error.
+            run = new AppStatusAccess("test", file);
+            run.RecordFatalError("E2", "disk gone");
+            run.RecordError("E3", "one file failed");
+            run.RecordFinalStatus(null);
+            read.ReadStatusFile();
+            Assert.Equal(AppStatusAccess.StatusVal.StatusError, read.LastRunStatus);
+
+            // The first run with no status file yet saves its extras.
+            string first = Path.Combine(NewFolder(), "first.xml");
+            run = new AppStatusAccess("test", first);
+            run.RecordExtraEntry("Copied", "3");
+            run.RecordFinalStatus("backup");
+            read = new AppStatusAccess("test", first);
+            read.ReadStatusFile();
+            Assert.Equal("Copied", ((ExtraSectionEntry)read.LastRunExtras[0]).SectionName);
+            Assert.Equal("3", ((ExtraSectionEntry)read.LastRunExtras[0]).Value);
+
+            // A write that fails leaves the file free for the next run.
+            run = new AppStatusAccess("test", first);
+            run.RecordExtraEntry("not an element name", "x");
+            Assert.False(run.WriteStatusFile());
+            new AppStatusAccess("test", first).RecordFinalStatus("backup");
+            read.ReadStatusFile();
+            Assert.Equal("backup: Success", read.LastRunMessages[0]);
         }
 
         [Fact]
@@ -66,6 +92,10 @@ namespace Tests
             Assert.Equal("Temp_00001.tmp", TemporaryFolders.Instance.CreateTemporaryFile().Name);
             File.WriteAllText(Path.Combine(dir, "Temp_00007.tmp"), "x");
             Assert.Equal("Temp_00008.tmp", TemporaryFolders.Instance.CreateTemporaryFile().Name);
+
+            // A folder that cannot be created gives no file.
+            TemporaryFolders.Instance.TempDirectoryPath = Path.Combine(dir, "Temp_00007.tmp", "sub");
+            Assert.Null(TemporaryFolders.Instance.CreateTemporaryFile());
         }
 
         [Fact]

@@ -97,14 +97,16 @@ namespace HPCommon {
         }
 
         /// <summary>
-        /// Always logs, with no repeat check, and sets the status to partial even if a fatal error
+        /// Always logs, with no repeat check, and sets the status to partial unless a fatal error
         /// was recorded earlier in this run.
         /// </summary>
         public void RecordError(string error, string message)
         {
-            // This overwrites StatusError too, so a RecordError after a RecordFatalError makes the
-            // final status partial.
-            m_curStatus = StatusVal.StatusPartial;
+            // A fatal error recorded earlier keeps the final status an error.
+            if (m_curStatus != StatusVal.StatusError)
+            {
+                m_curStatus = StatusVal.StatusPartial;
+            }
             m_thisRunMessages.Add(message);
             m_thisError = error;
             m_thisErrorMessage = message;
@@ -185,15 +187,14 @@ namespace HPCommon {
             ReadStatusFile();
             m_lastRunDate = m_thisStartDate;
             m_lastRunStatus = m_curStatus;
-            // Clears the list just read from the file; when nothing has been read yet it is
-            // already this run's list, and then the messages of this run are lost.
-            if (m_lastRunMessages != null && m_lastRunMessages.Count > 0)
+            // Clears the list just read from the file; when nothing has been read it may already
+            // be this run's list, which is kept.
+            if (m_lastRunMessages != null && m_lastRunMessages != m_thisRunMessages && m_lastRunMessages.Count > 0)
             {
                 m_lastRunMessages.Clear();
             }
-            // Extras are not copied here, so the extras written are those read back from the file,
-            // for example the ones from a WriteCurStatus call earlier in this run.
             m_lastRunMessages = m_thisRunMessages;
+            m_lastRunExtras = m_thisRunExtras;
             if (m_appLog == null)
             {
                 m_appLog = new HpAppLog(m_source);
@@ -454,11 +455,14 @@ namespace HPCommon {
             }
             catch (Exception ex)
             {
-                // On failure the writer is not closed, so the file may stay locked and truncated.
+                // On failure the writer is still closed, so the file is not left locked.
                 Console.WriteLine("Exception: {0}", ex.ToString());
                 return false;
             }
-            xmlWrite.Close();
+            finally
+            {
+                xmlWrite.Close();
+            }
             return true;
 
         }

@@ -99,11 +99,16 @@ namespace HPCommon
         /// The name is prefix + five-digit number + extension, one above the highest number already
         /// present. For example, with Temp_00007.tmp present the result is Temp_00008.tmp. Only a
         /// FileInfo is returned and nothing is written, so the number advances only once a file
-        /// exists.
+        /// exists. When the folder cannot be created the result is null.
         /// </summary>
         public FileInfo GetTemporaryFile(string prefix, string extension)
         {
-            string directoryPath = TempDirectory.FullName;
+            DirectoryInfo directory = TempDirectory;
+            if (directory == null)
+            {
+                return null;
+            }
+            string directoryPath = directory.FullName;
                 
             string fileName = prefix + GetNextFileNumber(directoryPath, prefix, extension) + extension; 
             return new FileInfo(directoryPath + fileName);

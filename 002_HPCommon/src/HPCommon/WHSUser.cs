@@ -143,9 +143,9 @@ namespace HPCommon
                 //USE NetUserGetLocalGroups to get groups. if user is in the "Windows Home Server Users" group, then the user is a WHS user
                 //based on the structure "PINVOKE", we define out parameteres and call the method
                 int entriesread, totalentries;
-                // Level 0 with a preferred maximum of 1024 bytes. entriesread can be lower than
-                // totalentries, and only entriesread entries are examined.
-                int retVal = NetUserGetLocalGroups(null, userName, 0, 0, out bufPtr, 1024, out entriesread, out totalentries);
+                // Level 0 with a prefmaxlen of -1, so the API allocates what all the groups need
+                // and returns them in one call.
+                int retVal = NetUserGetLocalGroups(null, userName, 0, 0, out bufPtr, -1, out entriesread, out totalentries);
                 //if successfully verified and we have entries
                 if (retVal == 0 && entriesread > 0)
                 {
@@ -156,7 +156,7 @@ namespace HPCommon
                     {
                         Info = (LOCALGROUP_USERS_INFO_0)Marshal.PtrToStructure(
                             iter, typeof(LOCALGROUP_USERS_INFO_0));
-                        iter = (IntPtr)(iter.ToInt32() + Marshal.SizeOf(typeof(LOCALGROUP_USERS_INFO_0)));
+                        iter = (IntPtr)(iter.ToInt64() + Marshal.SizeOf(typeof(LOCALGROUP_USERS_INFO_0)));
 
                         //if the user is in the WHS group
                         if (Info.groupname != null && Info.groupname.Trim() == HomeServerUsersGroup)
@@ -202,7 +202,7 @@ namespace HPCommon
                 for (int i = 0; i < entriesread; i++)
                 {
                     info = (USER_INFO_11)Marshal.PtrToStructure(iter, typeof(USER_INFO_11));
-                    iter = (IntPtr)(iter.ToInt32() +
+                    iter = (IntPtr)(iter.ToInt64() +
                         Marshal.SizeOf(typeof(USER_INFO_11)));
 
                     // Keeps only the first admin-privilege account in enumeration order, and only
