@@ -230,6 +230,7 @@ namespace TivoConsoleAddIn
                 try
                 {
                     m_ri.SetMAK(makTextBox.Text);
+                    UpdateDvrList();
                     CheckMakValue();
                 }
                 catch (Exception)

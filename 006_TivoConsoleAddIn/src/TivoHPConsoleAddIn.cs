@@ -34,8 +34,8 @@ namespace TivoConsoleAddIn
         {
 		ri = TivoCommon.TivoCommon.GetTivoRemoteControl();
             defaultScreen = new DefaultScreen();
-            // The icon is encoded to PNG once, here. GetIcon returns this same stream on every
-            // call rather than a fresh copy.
+            // The icon is encoded to PNG once, here. GetIcon returns a fresh stream over these
+            // bytes on every call.
             TivoConsoleAddIn.Properties.Resources.TiVowithglow.Save(myIconInStream, ImageFormat.Png);
         }
 
@@ -78,7 +78,7 @@ namespace TivoConsoleAddIn
 
         public System.IO.Stream GetIcon()
         {           
-            return myIconInStream;
+            return new MemoryStream(myIconInStream.ToArray());
         }
 
         #endregion
