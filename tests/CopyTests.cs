@@ -43,6 +43,36 @@ namespace Tests
         }
 
         [Fact]
+        public void CopyFailsAfterTenTriesWhileTheRecordingCannotBeReached()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            new DvrServer(IPAddress.Parse("127.0.0.204"), "Loft", "1234567890", HPCommonTests.NewFolder(), 0).Start();
+            TivoCommon.TivoCommon.mak = "1234567890";
+            TivoCommon.TivoCommon.outputDir = HPCommonTests.NewFolder();
+            TivoNode node = new TivoNode(IPAddress.Parse("127.0.0.204"), DateTime.Now) { identity = "6490204", name = "Loft" };
+            JobQueue queue = new JobQueue(node);
+            CopyJob job = new CopyJob(Recording("6490204", "Gone", "http://127.0.0.204:18095/gone?id=1"));
+            int wait = JobQueue.DEFAULT_TIVO_WAIT;
+            JobQueue.DEFAULT_TIVO_WAIT = 0;
+            try
+            {
+                queue.Initialize();
+                queue.EnqueueJob(job);
+                for (int i = 0; i < 300 && job.Status != JobStatus.Failed; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal(JobStatus.Failed, job.Status);
+                Assert.Equal(TivoError.TivoOffline, job.ErrorCode);
+            }
+            finally
+            {
+                JobQueue.DEFAULT_TIVO_WAIT = wait;
+                queue.Terminate();
+            }
+        }
+
+        [Fact]
         public void QueueKeepsOrderRefusesDuplicatesAndCancels()
         {
             TivoCommon.TivoCommon.outputDir = HPCommonTests.NewFolder();
@@ -155,6 +185,10 @@ namespace Tests
                 job = copy(":18094/none/");
                 Assert.Equal(JobStatus.Waiting, job.Status);
                 Assert.Equal(TivoError.TivoOffline, job.ErrorCode);
+                // A session cookie without an expiry date is still good.
+                node.sidCookie = new Cookie("sid", "1", "/", "127.0.0.1");
+                job = copy(":18093/403/");
+                Assert.Equal(TivoError.Forbidden, job.ErrorCode);
             }
             finally
             {

@@ -86,18 +86,27 @@ namespace Tests
             BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
             typeof(TivoNode).GetField("m_nowPlaying", field).SetValue(node, new List<RemoteFile> { recorded, recording });
             typeof(TivoNode).GetField("m_jobQueue", field).SetValue(node, new JobQueue(node));
-            TivoNodeListManager.GetInstance().GetNodes().Add(node);
+            List<TivoNode> nodes = (List<TivoNode>)typeof(TivoNodeListManager).GetField("nodes", field).GetValue(TivoNodeListManager.GetInstance());
+            nodes.Add(node);
             TivoSeriesManager manager = NewManager();
             manager.RecordSeries(new TivoSeries("SH1", "Nova"));
             manager.CheckForSeriesShows();
+            System.Timers.Timer timer = (System.Timers.Timer)typeof(TivoSeriesManager).GetField("seriesCheckTimer", field).GetValue(manager);
             try
             {
                 typeof(TivoSeriesManager).GetMethod("SeriesCheckTimer_Elapsed", field).Invoke(manager, new object[] { null, null });
+
+                // A check that fails, here on a removed output folder, still starts the timer again.
+                manager.StopSeriesChecks();
+                TivoCommon.TivoCommon.outputDir = Path.Combine(TivoCommon.TivoCommon.outputDir, "removed");
+                TivoFileManager.GetInstance().ForceScanOnNextRequest();
+                typeof(TivoSeriesManager).GetMethod("SeriesCheckTimer_Elapsed", field).Invoke(manager, new object[] { null, null });
+                Assert.True(timer.Enabled);
             }
             finally
             {
                 manager.StopSeriesChecks();
-                TivoNodeListManager.GetInstance().GetNodes().Remove(node);
+                nodes.Remove(node);
             }
 
             List<CopyState> queued = node.GetAllJobStates();

@@ -81,12 +81,15 @@ namespace Tests
                 "<CustomIcon><Url>urn:tivo:image:expires-soon-recording</Url></CustomIcon></Links></Item>" +
                 "<Item><Details><Title>Film</Title><EpisodeNumber>x</EpisodeNumber><CopyProtected>Yes</CopyProtected></Details>" +
                 "<Links><Content><Url>http://127.0.0.2:80/download/Film.TiVo?Container=%2FNowPlaying&amp;id=99</Url></Content>" +
-                "<CustomIcon><Url>urn:tivo:image:in-progress-recording</Url></CustomIcon></Links></Item></TiVoContainer>");
+                "<CustomIcon><Url>urn:tivo:image:in-progress-recording</Url></CustomIcon></Links></Item>" +
+                "<Item><Details><Title>Folder</Title></Details>" +
+                "<Links><Content><Url>https://127.0.0.2/TiVoConnect?Command=QueryContainer&amp;Container=%2FNowPlaying%2F7</Url></Content></Links></Item></TiVoContainer>");
             TivoNode node = new TivoNode(IPAddress.Loopback, DateTime.Now) { identity = "6490001", name = "Den" };
 
             List<RemoteFile> files = NowPlayingParser.ParseTivoXML(doc, node);
 
-            Assert.Equal(2, files.Count);
+            Assert.Equal(3, files.Count);
+            Assert.Null(files[2].UniqueId);
             RemoteFile nova = files[0];
             Assert.Equal("Nova & Co", nova.Title);
             Assert.Equal("4711", nova.UniqueId);

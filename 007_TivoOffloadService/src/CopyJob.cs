@@ -142,9 +142,8 @@ namespace TivoOffloadService
             //Update URI if machine moved
             if (!sourceHost.Equals(n.ip.ToString()) && !sourceHost.Equals(n.name)) {
                 string oldSource = sourceURI.ToString();
-                // This replaces every occurrence of the old host text in the path, not only the
-                // host part.
-                string newSource = this.State.SourcePath.Replace(sourceHost, n.ip.ToString());
+                // Only the host part is replaced; the path and query stay as they were.
+                string newSource = new UriBuilder(sourceURI) { Host = n.ip.ToString() }.Uri.AbsoluteUri;
                 this.State.SourcePath = newSource;
                 sourceURI = new Uri(newSource);
                 log.Debug("Tivo may have moved, updating source URL to" + State.SourcePath);
@@ -162,14 +161,15 @@ namespace TivoOffloadService
 
             // The recorder needs a current session cookie as well as the digest login; CheckMAK is
             // called once to renew it, and if that fails the job is marked failed as offline
-            // rather than sending a request that cannot succeed.
-            if (n.sidCookie == null || n.sidCookie.Expired || n.sidCookie.Expires < DateTime.UtcNow)
+            // rather than sending a request that cannot succeed. Expired compares the expiry in
+            // local time and keeps a cookie without an expiry date for the session.
+            if (n.sidCookie == null || n.sidCookie.Expired)
             {
-                // The third flag in this message tests Expires > UtcNow, the reverse of the check
-                // above, so it logs true when the cookie is still in date.
+                // The third flag in this message tests Expires > UtcNow, so it logs true when the
+                // cookie is still in date.
                 log.Debug("No cookies for node or it is expired.  Calling CheckMAK to update cookie. " + (n.sidCookie == null) + " - " + (n.sidCookie != null && n.sidCookie.Expired) + " - " + (n.sidCookie != null && n.sidCookie.Expires > DateTime.UtcNow));
                 n.CheckMAK();
-                if (n.sidCookie == null || n.sidCookie.Expired || n.sidCookie.Expires < DateTime.UtcNow)
+                if (n.sidCookie == null || n.sidCookie.Expired)
                 {
                     log.Error("Failed to get session ID, download failed." + (n.sidCookie == null) + " - " + (n.sidCookie != null && n.sidCookie.Expired) + " - " + (n.sidCookie != null && n.sidCookie.Expires > DateTime.UtcNow));
                     // This dereferences m_jobQueue directly, so a job built with the one-argument
@@ -228,6 +228,8 @@ namespace TivoOffloadService
                 if (ex.GetType() == typeof(WebException))
                 {
                         HttpWebResponse myResponse = (HttpWebResponse)((WebException)ex).Response;
+                        // Closed in the finally below, like a response that succeeded.
+                        resp = myResponse;
                         if (myResponse != null)
                         {
                             if(myResponse.StatusCode==HttpStatusCode.Unauthorized)
@@ -240,7 +242,7 @@ namespace TivoOffloadService
                                 else if(myResponse.StatusCode==HttpStatusCode.ServiceUnavailable)
                                 {
                                     m_jobState.ErrorCode = TivoCommon.TivoError.ServiceUnavailable;
-                                    //It's possible that the TiVo is offline, in which case we can retry indefinitely
+                                    //It's possible that the TiVo is offline, in which case we retry, up to ten times
                                     m_jobQueue.ChangeJobStatus(this, TivoCommon.JobStatus.Waiting);
                                     log.Debug("Tivo at "+n.ip+" ("+n.name+") is 503 (service unavailable)\n");
                                     return;
@@ -267,7 +269,7 @@ namespace TivoOffloadService
                             // With no HTTP response at all the recorder is treated as offline and
                             // the job goes back to Waiting for retry.
                             m_jobQueue.ChangeJobStatus(this, TivoCommon.JobStatus.Waiting);
-                            //Node is probably offline, so poll indefinitely
+                            //Node is probably offline, so poll again, up to ten times
                             log.Info("Tivo at "+n.ip+" ("+n.name+") is not online.\n");
                             return;
                         }
@@ -603,14 +605,14 @@ namespace TivoOffloadService
         /// <returns></returns>
         public String CheckFileName(String proposedDestination)
         {
-            // The random text is inserted before every ".tivo" in the path, so a destination
-            // without that substring comes back unchanged and can still collide.
+            // The random text is inserted before the file name's extension, and the folder part
+            // is left as it is.
             if (File.Exists(proposedDestination))
             {
                 // The dot from the random name is removed so it adds no second extension, e.g.
                 // show.tivo becomes showab12cd34efg.tivo.
                 var randomFileName = Path.GetRandomFileName().Replace(".", "");
-                String randomDestination = proposedDestination.Replace(".tivo", randomFileName + ".tivo");
+                String randomDestination = Path.Combine(Path.GetDirectoryName(proposedDestination), Path.GetFileNameWithoutExtension(proposedDestination) + randomFileName + Path.GetExtension(proposedDestination));
                 log.Debug("" + proposedDestination + " already exists, using this instead: " + randomDestination);
                 return randomDestination;
             }

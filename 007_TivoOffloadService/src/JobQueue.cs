@@ -67,14 +67,20 @@ namespace TivoOffloadService
                     {
                         job.AbortJob();
                     }
+                }
 
-                    // Note: May not clean up all entries at this point.  The threads are waiting 
-                    // on the response from MCML requests which may not arrive.
-                    // Wait a bit for the job queue to terminate and clear the queue.
-                    WaitForJobShutdown();
+                // Note: May not clean up all entries at this point.  The threads are waiting 
+                // on the response from MCML requests which may not arrive.
+                // Wait a bit for the job queue to terminate and clear the queue.  The lock is
+                // not held while waiting, so the jobs can change their status meanwhile.
+                WaitForJobShutdown();
 
+                lock( m_jobQueue )
+                {
                     m_jobQueue.Clear();
                 }
+                // Wakes the worker if it waits for a job, so it sees the shutdown flag.
+                m_semaphore.Release();
             }
             catch( Exception e )
             {
@@ -165,7 +171,7 @@ namespace TivoOffloadService
                             // on the MAK check.
                             job.FailCount = 0;
                             // A copy that leaves the job Waiting is retried up to 10 times, one
-                            // minute apart.
+                            // minute apart, and then fails.
                             while (job.Status == JobStatus.Waiting && job.FailCount < 10)
                             {
                                 job.PerformCopy(m_parentNode);
@@ -176,6 +182,11 @@ namespace TivoOffloadService
                                     job.FailCount++;
                                 }
                             }                            
+                            if (job.Status == JobStatus.Waiting)
+                            {
+                                log.Error("Copy job exceeded max retries.  Failing.");
+                                ChangeJobStatus(job, JobStatus.Failed);
+                            }
                         }
                         catch (Exception ex2)
                         {
@@ -218,7 +229,7 @@ namespace TivoOffloadService
                 //active or an arbitrary amount of time has elapsed
                 for (int cnt = 0; cnt < 10; cnt++)
                 {
-                    if (m_jobQueue.Keys.Count <= 0)
+                    if (!AreAnyJobsActive())
                     {
                         break;
                     }

@@ -207,9 +207,13 @@ namespace TivoOffloadService
             Uri myUri = new Uri(urlstring); //ESCAPES THEM CORRECTLY
             rf.ContentUrl = myUri.ToString();
             // Everything after the first "id=" in the content URL becomes UniqueId, including any
-            // later query parameters.
-            rf.UniqueId = rf.ContentUrl.Substring(rf.ContentUrl.IndexOf("id="));
-            rf.UniqueId = rf.UniqueId.Remove(0, ("id=").Length);
+            // later query parameters; an item whose URL has no id, such as a folder, has none.
+            int idIndex = rf.ContentUrl.IndexOf("id=");
+            if (idIndex >= 0)
+            {
+                rf.UniqueId = rf.ContentUrl.Substring(idIndex);
+                rf.UniqueId = rf.UniqueId.Remove(0, ("id=").Length);
+            }
             rf.SeriesId = GetStringValueFromNode(Details, "tivo:SeriesId", nsmgr);
             rf.SourceStation = GetStringValueFromNode(Details, "tivo:SourceStation", nsmgr);
             if (GetStringValueFromNode(CustomIcon, "tivo:Url", nsmgr) != null)

@@ -42,12 +42,14 @@ namespace TivoOffloadService
             try
             {
                 // Must match ServiceName set in InitializeComponent.
-                ServiceController sc = new ServiceController("HPTiVoOffloadService");
+                using (ServiceController sc = new ServiceController("HPTiVoOffloadService"))
+                {
 
                 
-                // A start failure is only logged, so Commit does not throw and the installed
-                // service stays in place.
-                sc.Start();
+                    // A start failure is only logged, so Commit does not throw and the installed
+                    // service stays in place.
+                    sc.Start();
+                }
             }
             catch (Exception ex)
             {
@@ -67,14 +69,19 @@ namespace TivoOffloadService
 
             
 
-            // An exception from Stop or RemoveFiles skips every later cleanup step; it is logged
-            // here and uninstall goes on.
+            // A service that is already stopped is not stopped again. An exception from Stop or
+            // RemoveFiles skips every later cleanup step; it is logged here and uninstall goes on.
             try
             {
-                ServiceController sc = new ServiceController("HPTiVoOffloadService");
+                using (ServiceController sc = new ServiceController("HPTiVoOffloadService"))
+                {
 
                 
-                sc.Stop();               
+                    if (sc.Status != ServiceControllerStatus.Stopped)
+                    {
+                        sc.Stop();               
+                    }
+                }
 
                 RemoveFiles();
                 CleanRegistry();

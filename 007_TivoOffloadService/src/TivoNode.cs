@@ -44,6 +44,8 @@ namespace TivoOffloadService
 
         private HpAppLog log = new HpAppLog(TivoCommon.TivoCommon.GetServiceName());
         private System.Timers.Timer nowPlayingTimer;
+        private readonly object timerLock = new object();
+        private bool m_terminated = false;
 
         private List<RemoteFile> m_nowPlaying = new List<RemoteFile>();
 
@@ -102,15 +104,22 @@ namespace TivoOffloadService
         public void MakWasUpdated()
         {
             log.Debug("Mak was updated.  Stopping the current timer and getting the now playing list.");
-            if (nowPlayingTimer != null)
+            lock (timerLock)
             {
-                nowPlayingTimer.Enabled = false;
-                nowPlayingTimer.Stop();
+                if (nowPlayingTimer != null)
+                {
+                    nowPlayingTimer.Enabled = false;
+                    nowPlayingTimer.Stop();
+                }
+                else
+                {
+                    nowPlayingTimer = new System.Timers.Timer(1);
+                    nowPlayingTimer.AutoReset = false;
+                    nowPlayingTimer.Elapsed += new ElapsedEventHandler(DiscoveryPacketTimer_Elapsed);
+                }
+                nowPlayingTimer.Interval = 1;
+                nowPlayingTimer.Start();
             }
-            nowPlayingTimer = new System.Timers.Timer(1);
-            nowPlayingTimer.AutoReset = false;
-            nowPlayingTimer.Elapsed += new ElapsedEventHandler(DiscoveryPacketTimer_Elapsed);
-            nowPlayingTimer.Start();
         }
 
         private int GetTimerDelay(TivoError error)
@@ -137,19 +146,35 @@ namespace TivoOffloadService
             m_nowPlaying = GetNowPlayingList(out error);
             nextTimeout = GetTimerDelay(error);
 
-            nowPlayingTimer = new System.Timers.Timer(nextTimeout);
-            nowPlayingTimer.AutoReset = false;
-            nowPlayingTimer.Elapsed += new ElapsedEventHandler(DiscoveryPacketTimer_Elapsed);
-            nowPlayingTimer.Start();
+            // One timer serves every poll, so a poll and a MAK update never leave two running.
+            lock (timerLock)
+            {
+                if (nowPlayingTimer == null)
+                {
+                    nowPlayingTimer = new System.Timers.Timer(nextTimeout);
+                    nowPlayingTimer.AutoReset = false;
+                    nowPlayingTimer.Elapsed += new ElapsedEventHandler(DiscoveryPacketTimer_Elapsed);
+                }
+                if (!m_terminated)
+                {
+                    nowPlayingTimer.Interval = nextTimeout;
+                    nowPlayingTimer.Start();
+                }
+            }
         }
 
 
 
         public void Terminate()
         {
-            if (nowPlayingTimer != null)
+            lock (timerLock)
             {
-                nowPlayingTimer.Stop();
+                // A poll still running sees this and does not start the timer again.
+                m_terminated = true;
+                if (nowPlayingTimer != null)
+                {
+                    nowPlayingTimer.Stop();
+                }
             }
         }
 
@@ -307,6 +332,8 @@ namespace TivoOffloadService
                 {
                     if (((WebException)ex).Response != null)
                     {
+                        // Closed in the finally below.
+                        resp = (HttpWebResponse)((WebException)ex).Response;
                         if (((HttpWebResponse)((WebException)ex).Response).StatusCode == HttpStatusCode.Unauthorized)
                         {
                             log.Error("CheckMAK: Request to " + url + " failed.\nUnauthorized access, check your Media Access Key.  MAK is invalid, returning Invalid.");
@@ -384,6 +411,8 @@ namespace TivoOffloadService
                 {
                     if (((WebException)ex).Response != null)
                     {
+                        // Closed in the finally below.
+                        resp = (HttpWebResponse)((WebException)ex).Response;
                         if (((HttpWebResponse)((WebException)ex).Response).StatusCode == HttpStatusCode.Unauthorized)
                         {
                             error = TivoError.TIVO_UNAUTHORIZED;

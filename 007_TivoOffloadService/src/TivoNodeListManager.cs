@@ -22,7 +22,7 @@ namespace TivoOffloadService
 
         public void ResetTivos()
         {
-            foreach (TivoNode tn in nodes)
+            foreach (TivoNode tn in GetNodes())
             {
                 if (tn.platform == TivoNode.TivoPlatformType.TIVO)
                 {
@@ -31,12 +31,16 @@ namespace TivoOffloadService
                     {
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                         // the tcd presents a certificate that does not validate, so invalid certificates
-                        // are accepted only for requests to known tcd hosts
-                        ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, (RemoteCertificateValidationCallback)delegate(object rcvcsender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                        // are accepted only for requests to known tcd hosts; the check is added once
+                        if (!tivoCertificateCheckAdded)
                         {
-                            HttpWebRequest tivoRequest = rcvcsender as HttpWebRequest;
-                            return sslPolicyErrors == SslPolicyErrors.None || (tivoRequest != null && nodes.Exists(delegate(TivoNode node) { return node.platform == TivoNode.TivoPlatformType.TIVO && node.ip != null && node.ip.ToString() == tivoRequest.Address.Host; }));
-                        });
+                            tivoCertificateCheckAdded = true;
+                            ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, (RemoteCertificateValidationCallback)delegate(object rcvcsender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                            {
+                                HttpWebRequest tivoRequest = rcvcsender as HttpWebRequest;
+                                return sslPolicyErrors == SslPolicyErrors.None || (tivoRequest != null && GetNodes().Exists(delegate(TivoNode node) { return node.platform == TivoNode.TivoPlatformType.TIVO && node.ip != null && node.ip.ToString() == tivoRequest.Address.Host; }));
+                            });
+                        }
                         CredentialCache cache = new CredentialCache();
                         cache.Add(new Uri(url), "Digest", new NetworkCredential(TivoCommon.TivoCommon.tivoUserName, TivoCommon.TivoCommon.mak));
                         request.Credentials = cache;
@@ -47,7 +51,22 @@ namespace TivoOffloadService
                             request.CookieContainer = session;
                         }
                         log.Debug("Sending ResetServer to node: " + tn.ip.ToString());
-                        request.BeginGetResponse(null, null);
+                        // The answer is ended and closed when it arrives, so its connection is freed.
+                        request.BeginGetResponse(delegate(IAsyncResult result)
+                        {
+                            try
+                            {
+                                request.EndGetResponse(result).Close();
+                            }
+                            catch (Exception e)
+                            {
+                                WebException we = e as WebException;
+                                if (we != null && we.Response != null)
+                                {
+                                    we.Response.Close();
+                                }
+                            }
+                        }, null);
                     }
                     catch (Exception e)
                     {
@@ -66,9 +85,16 @@ namespace TivoOffloadService
             return instance;
         }
 
+        /// <summary>
+        /// A copy of the node list taken under the lock, so callers can enumerate it while
+        /// discovery adds nodes.
+        /// </summary>
         public List<TivoNode> GetNodes()
         {
-            return nodes;
+            lock (nodesLock)
+            {
+                return new List<TivoNode>(nodes);
+            }
         }
 
         public void SendUpdateMakToNodes()
@@ -126,7 +152,7 @@ namespace TivoOffloadService
         public List<TivoCommon.CopyState> GetAllJobStates()
         {
             List<TivoCommon.CopyState> states = new List<TivoCommon.CopyState>();
-            foreach (TivoNode node in nodes)
+            foreach (TivoNode node in GetNodes())
             {
                 if (node.platform == TivoNode.TivoPlatformType.TIVO)
                 {
@@ -138,7 +164,7 @@ namespace TivoOffloadService
 
         public TivoNode FindNode(string id)
         {
-            return nodes.Find(delegate(TivoNode node) { return node.identity == id; });
+            return GetNodes().Find(delegate(TivoNode node) { return node.identity == id; });
         }
 
         public bool ManageDiscoveredNode(TivoNode tn)
@@ -177,6 +203,7 @@ namespace TivoOffloadService
         }
 
         object nodesLock = new object();
+        private bool tivoCertificateCheckAdded = false;
         private List<TivoNode> nodes;
         private HPCommon.HpAppLog log;
         private static TivoNodeListManager instance;

@@ -138,7 +138,7 @@ namespace TivoOffloadService
             ///Build udp:2190 broadcast packet
             DiscoveryPacket reply = new DiscoveryPacket(log);
             reply.m_method = "broadcast";
-            reply.m_swversion = System.Reflection.Assembly.GetExecutingAssembly().ImageRuntimeVersion;
+            reply.m_swversion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
             reply.m_identity = machineIdent;
             reply.m_services = string.Empty;
 
@@ -148,10 +148,16 @@ namespace TivoOffloadService
             Byte[] sendBytes = Encoding.ASCII.GetBytes(strPacket);
             IPAddress broadcastAddress = TivoUtilities.GetBeaconAddress() ?? IPAddress.Broadcast;//<-- 255.255.255.255 unless BeaconAddress is set
             IPEndPoint endPoint = new IPEndPoint(broadcastAddress, 2190);
-            sendUDP.Connect(endPoint);
-            sendUDP.EnableBroadcast = true;
-            sendUDP.Send(sendBytes, sendBytes.Length);
-            sendUDP.Close();
+            try
+            {
+                sendUDP.Connect(endPoint);
+                sendUDP.EnableBroadcast = true;
+                sendUDP.Send(sendBytes, sendBytes.Length);
+            }
+            finally
+            {
+                sendUDP.Close();
+            }
         }
 
         /// <summary>
@@ -249,10 +255,12 @@ namespace TivoOffloadService
             IPEndPoint RecvUDP = new IPEndPoint(TivoUtilities.GetMyIPAddress(), 2190);
             IPEndPoint tivoSender = new IPEndPoint(IPAddress.Any, 0);
             Byte[] receiveBytes;
+            // One socket for the whole loop, so beacons that arrive while one is handled wait in
+            // it; ServiceStopActions closes it.
+            udpListener = new UdpClient(RecvUDP);
+            udpListener.EnableBroadcast = true;
             while (true)
             {
-                udpListener = new UdpClient(RecvUDP);
-                udpListener.EnableBroadcast = true;
                 receiveBytes = null;
                 receiveBytes = udpListener.Receive(ref tivoSender);
                 string TivoResponse = Encoding.ASCII.GetString(receiveBytes);
@@ -260,7 +268,6 @@ namespace TivoOffloadService
                 TivoNode node = DiscoveryPacket.DecodePacket(TivoResponse, tivoSender.Address);
 
                 TivoNodeListManager.GetInstance().ManageDiscoveredNode(node);
-                udpListener.Close();
 
                 if (node.platform == TivoNode.TivoPlatformType.TIVO)
                 {

@@ -39,7 +39,7 @@ namespace TivoOffloadService
         private long GetSeriesTimerIntervalInMs()
         {
             long time = RegistryHelper.GetIntValue("Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload", "CheckForSeriesTime", -1);
-            if (time <= -1 || time > 60*24*7)
+            if (time <= 0 || time > 60*24*7)
             {
                 log.Debug("interval in minutes for the series check timer is out of range, resetting to default");
                 time = 180;
@@ -159,43 +159,51 @@ namespace TivoOffloadService
 
         private void SeriesCheckTimer_Elapsed(System.Object sender, ElapsedEventArgs e)
         {
-            UpdateShowList();
-            TivoOffloadRemote remote = new TivoOffloadRemote();
-            lock (m_allSeries)
+            // A failed check is logged and the timer still starts again, so checks go on.
+            try
             {
-                foreach (TivoSeries ts in m_allSeries)
+                UpdateShowList();
+                TivoOffloadRemote remote = new TivoOffloadRemote();
+                lock (m_allSeries)
                 {
-                    List<RemoteFile> seriesShows = GetAllEpisodesInSeriesFromDVR(ts);
-
-                    foreach (RemoteFile show in seriesShows)
+                    foreach (TivoSeries ts in m_allSeries)
                     {
-                        // check if we already sent it
-                        if (!IsAlreadyTransferred(show))
+                        List<RemoteFile> seriesShows = GetAllEpisodesInSeriesFromDVR(ts);
+
+                        foreach (RemoteFile show in seriesShows)
                         {
-                            if (!IsTransferInProgress(show))
+                            // check if we already sent it
+                            if (!IsAlreadyTransferred(show))
                             {
-                                log.Debug("Show is new, will setup a transfer! " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle);
-                                // this is new now, send it to the queue
-                                if (show.CustomIcon == CustomIcon.ctRecording)
+                                if (!IsTransferInProgress(show))
                                 {
-                                    log.Debug("Show " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle + " has recording in progress, skipping for now.");
+                                    log.Debug("Show is new, will setup a transfer! " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle);
+                                    // this is new now, send it to the queue
+                                    if (show.CustomIcon == CustomIcon.ctRecording)
+                                    {
+                                        log.Debug("Show " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle + " has recording in progress, skipping for now.");
+                                    }
+                                    else
+                                    {
+                                        remote.CopyFile(show);
+                                    }
                                 }
                                 else
                                 {
-                                    remote.CopyFile(show);
+                                    log.Debug("Show " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle + " is currently being transferred.");
                                 }
                             }
                             else
                             {
-                                log.Debug("Show " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle + " is currently being transferred.");
+                                log.Debug("Show " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle + " was already transferred.");
                             }
-                        }
-                        else
-                        {
-                            log.Debug("Show " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle + " was already transferred.");
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                log.Error("Failed to check for series shows.", ex);
             }
             seriesCheckTimer.Interval = GetSeriesTimerIntervalInMs();
             seriesCheckTimer.Start();
@@ -222,8 +230,9 @@ namespace TivoOffloadService
                 {
                     seriesCheckTimer.Interval = 1;
                 }
+                // Saved under the lock, so no other change or save runs while the list is written.
+                SaveAllSeries();
             }
-            SaveAllSeries();
         }
 
         public void CancelRecordSeries(TivoSeries series)
@@ -231,8 +240,8 @@ namespace TivoOffloadService
             lock (m_allSeries)
             {
                 m_allSeries.Remove(series);
+                SaveAllSeries();
             }
-            SaveAllSeries();
         }
 
         public bool IsSeriesBeingOffloaded(TivoSeries series)
@@ -301,7 +310,10 @@ namespace TivoOffloadService
                         cache = null;
                     }
                 }
-                catch (Exception) { }
+                catch (Exception e)
+                {
+                    log.Error("Failed to write Series info to xml.", e);
+                }
 
                 try
                 {

@@ -52,6 +52,7 @@ namespace TivoOffloadService
                 RegistryKey regKey;
                 regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\MellaDor\HP MediaSmart Server");
                 string mssVerString = (string)regKey.GetValue("Version", "");
+                regKey.Close();
                 logger.Debug("\r\nmssVerString = " + mssVerString);
                 if (!String.IsNullOrEmpty(mssVerString))
                 {

@@ -50,7 +50,7 @@ namespace TivoOffloadService
                 txtRecords.Add("tsn", System.Text.Encoding.UTF8.GetBytes(TivoOffloadService.GetInstance().MachineIdent));
                 txtRecords.Add("protocol", System.Text.Encoding.UTF8.GetBytes("http"));
                 txtRecords.Add("path", System.Text.Encoding.UTF8.GetBytes("/TivoConnect?Command=QueryContainer&Container=%2FNowPlaying"));
-                txtRecords.Add("swversion", System.Text.Encoding.UTF8.GetBytes(System.Reflection.Assembly.GetExecutingAssembly().ImageRuntimeVersion));
+                txtRecords.Add("swversion", System.Text.Encoding.UTF8.GetBytes(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString()));
                 publishService.TXTRecordData = ZeroconfService.NetService.DataFromTXTRecordDictionary(txtRecords);
                 publishService.Publish();
             }
