@@ -208,7 +208,7 @@ namespace TivoPublisher
 			// given.
 			if (requestedItemCount != -1)
 			{
-				finish = finish + start;
+				finish = finish + startIndex;
 			}
 
 			returnedShowCount = 0;
