@@ -17,7 +17,7 @@ namespace CommandLineInterface
         static void Usage()
         {
             Console.WriteLine("");
-            Console.WriteLine(Assembly.GetExecutingAssembly().GetName().Name + "  version: " + Assembly.GetExecutingAssembly().ImageRuntimeVersion);
+            Console.WriteLine(Assembly.GetExecutingAssembly().GetName().Name + "  version: " + Assembly.GetExecutingAssembly().GetName().Version);
             Console.WriteLine("Command List ---------------------------------------------------------");
             Console.WriteLine("setmak [MAK] - Sets the Media Access Key");
             Console.WriteLine("checkmak - Checks if the MAK is valid or not");
@@ -148,11 +148,11 @@ namespace CommandLineInterface
             else
             {
                 Console.WriteLine("File is enqueued.\n");
-                // After a successful enqueue the exit code is the count of copy jobs. Exit code 0
-                // is returned only when enqueueing failed.
+                // After a successful enqueue the exit code is the count of copy jobs. Exit code -1
+                // is returned when enqueueing failed.
                 return GetCopyStatus();
             }
-            return 0;
+            return -1;
         }
 
         /// <summary>
@@ -329,8 +329,7 @@ namespace CommandLineInterface
         }
 
         /// <summary>
-        /// The exit code is the number of TiVos found. When none are found it is 1, the same value
-        /// as when exactly one is found.
+        /// The exit code is the number of TiVos found, 0 when none are found.
         /// </summary>
         private static int ListDvrs()
         {
@@ -351,7 +350,7 @@ namespace CommandLineInterface
             else
             {
                 Console.WriteLine("No TiVos found!");
-                return 1;
+                return 0;
             }
         }
     }
