@@ -117,12 +117,13 @@ namespace RalsaVan
             p.StartInfo.CreateNoWindow = true;
             p.StartInfo.ErrorDialog = false;
             p.Start();
-            // Without waiting, the Process is never disposed or observed, and the exit code is
-            // never checked in either case.
+            // Without waiting, the Process is never observed, and the exit code is never checked
+            // in either case; its handle is released here.
             if( waitForExit )
             {
                p.WaitForExit();
             }
+            p.Close();
         }
     }
 }
