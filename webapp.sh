@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Hosts the web app as the server's web server does, on port 8090: nginx on 127.0.0.1:8090
-# hands each request to fastcgi-mono-server4, which runs 001_TivoPublisher (build it first).
+# hands each request to fastcgi-mono-server4, which runs TivoPublisher (build it first).
 # The file listings come from the running service.
 set -eu
 cd "$(dirname "$0")"
@@ -29,6 +29,6 @@ http {
 }
 EOF
 export MONO_IOMAP=all
-fastcgi-mono-server4 /socket=tcp:127.0.0.1:9091 /applications=/:"$PWD/001_TivoPublisher" &
+fastcgi-mono-server4 /socket=tcp:127.0.0.1:9091 /applications=/:"$PWD/TivoPublisher" &
 trap 'kill $!' EXIT
 nginx -c "$run/nginx.conf" -g 'daemon off;'
