@@ -100,7 +100,7 @@ namespace Tests
             Assert.Equal(TimeSpan.FromMinutes(30), nova.Duration);
             Assert.Equal(new DateTime(2009, 8, 5, 1, 0, 0, DateTimeKind.Utc), nova.CaptureDate.ToUniversalTime());
             Assert.True(nova.HighDefinition);
-            Assert.Equal(CustomIcon.expiring, nova.CustomIcon);
+            Assert.Equal(CustomIcon.CAUTION, nova.CustomIcon);
             Assert.False(nova.CopyProtected);
             RemoteFile film = files[1];
             Assert.Equal(-1, film.EpisodeNumber);

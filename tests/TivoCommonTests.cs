@@ -57,20 +57,6 @@ namespace Tests
             Assert.Null(TivoCommon.TivoCommon.DecodeSIDInfo(log, null));
         }
 
-        [Fact]
-        public void EverySpellingOfAStatusIsTheSameValue()
-        {
-            Assert.True(TivoError.TIVO_SUCCESS == TivoError.NoError && TivoError.SUCCESS == TivoError.NONE
-                && TivoError.None == TivoError.NO_ERROR && TivoError.NONE == TivoError.NoError);
-            Assert.Equal(TivoError.Unauthorized, TivoError.TIVO_UNAUTHORIZED);
-            Assert.Equal(JobStatus.Waiting, JobStatus.queued);
-            Assert.Equal(JobStatus.Active, JobStatus.active);
-            Assert.Equal(JobStatus.Complete, JobStatus.transfer_complete);
-            Assert.Equal(JobStatus.Failed, JobStatus.transfer_failed);
-            Assert.Equal(CustomIcon.RECORDING, CustomIcon.ctRecording);
-            Assert.Equal(CustomIcon.CAUTION, CustomIcon.expiring);
-        }
-    
         private static bool served;
 
         /// <summary>

@@ -196,7 +196,7 @@ namespace CommandLineInterface
             // The error must be checked before localFiles is used; on failure the list is not
             // read.
             IList<LocalFile> localFiles = ri.GetTransferredShows(out error);
-            if (error != TivoError.TIVO_SUCCESS)
+            if (error != TivoError.NoError)
             {
                 Console.WriteLine("ERROR: " + error.ToString());
                 return -1;
@@ -230,7 +230,7 @@ namespace CommandLineInterface
 
             TivoError error;
             ri.DeleteFile(filename, out error);
-            if (error != TivoError.TIVO_SUCCESS)
+            if (error != TivoError.NoError)
             {
                 Console.WriteLine("ERROR: " + error.ToString());
                 return -1;
@@ -296,10 +296,10 @@ namespace CommandLineInterface
 
             Console.WriteLine("Retrieving Now Playing list for Tivo with ID: " + tivoId);
             // The initial value is always overwritten through the out parameter.
-            TivoError error = TivoError.TIVO_SUCCESS;
+            TivoError error = TivoError.NoError;
             IList<RemoteFile> lst = ri.GetNowPlaying(tivoId, out error);
             
-            if (error != TivoError.TIVO_SUCCESS)
+            if (error != TivoError.NoError)
             {
                 Console.WriteLine("Error: " + error.ToString());
                 return -1;

@@ -12,7 +12,7 @@ namespace TivoCommon
         private RemoteFile m_file;
         private readonly string m_juid = Guid.NewGuid().ToString("N");
 
-        public JobStatus m_JobStatus;
+        private JobStatus m_jobStatus;
         /// <summary>
         /// The file the recording is written to until it is complete.
         /// </summary>
@@ -44,16 +44,10 @@ namespace TivoCommon
         public string SourcePath { get; set; }
         public string DestinationPath { get; set; }
 
-        public string FileName
-        {
-            get { return DestinationPath; }
-            set { DestinationPath = value; }
-        }
-
         public JobStatus JobStatus
         {
-            get { return m_JobStatus; }
-            set { m_JobStatus = value; }
+            get { return m_jobStatus; }
+            set { m_jobStatus = value; }
         }
 
         public TivoError ErrorCode { get; set; }
@@ -98,7 +92,7 @@ namespace TivoCommon
         /// </summary>
         public decimal GetPercentComplete()
         {
-            if (m_JobStatus == JobStatus.Complete)
+            if (m_jobStatus == JobStatus.Complete)
             {
                 return 100;
             }

@@ -1,21 +1,14 @@
 namespace TivoCommon
 {
     /// <summary>
-    /// The result of a call; the files name several values more than once, and each spelling of
-    /// one value stays an alias of it.
+    /// The result of a call.
     /// </summary>
     public enum TivoError
     {
         NoError = 0,
-        TIVO_SUCCESS = NoError,
-        SUCCESS = NoError,
-        NONE = NoError,
-        None = NoError,
-        NO_ERROR = NoError,
         GeneralError = 1,
         InvalidArgumentError = 2,
         Unauthorized = 3,
-        TIVO_UNAUTHORIZED = Unauthorized,
         TIVO_WEB_ERROR = 4,
         TIVO_NO_INFO = 5,
         TivoMAKInvalid = 6,
@@ -32,13 +25,9 @@ namespace TivoCommon
     public enum JobStatus
     {
         Waiting = 0,
-        queued = Waiting,
         Active = 1,
-        active = Active,
         Complete = 2,
-        transfer_complete = Complete,
-        Failed = 3,
-        transfer_failed = Failed
+        Failed = 3
     }
 
     /// <summary>
@@ -50,9 +39,7 @@ namespace TivoCommon
         SAVED = 1,
         SUGGESTION = 2,
         RECORDING = 3,
-        ctRecording = RECORDING,
         CAUTION = 4,
-        expiring = CAUTION,
         CAUTION_URGENT = 5,
         COPY_PROTECTED = 6
     }

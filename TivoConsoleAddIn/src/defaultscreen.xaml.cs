@@ -195,7 +195,7 @@ namespace TivoConsoleAddIn
                
                 // A DVR that reports an error adds nothing, so its recordings drop out of the list
                 // until a later poll succeeds.
-                if (err == TivoError.NO_ERROR)
+                if (err == TivoError.NoError)
                 {
                     foreach(RemoteFile remoteFileEntry in response)
                     {
@@ -269,7 +269,7 @@ namespace TivoConsoleAddIn
                         transferButton.ToolTip = TivoConsoleAddIn.Properties.Resources.transferButtonDisabledToolTip;
                         break;
                     }
-                    else if (file.CustomIcon == CustomIcon.expiring)
+                    else if (file.CustomIcon == CustomIcon.CAUTION)
                     {
                         transferButton.IsEnabled = false;
                         transferButton.ToolTip = TivoConsoleAddIn.Properties.Resources.transferButtonDisabledToolTip;
@@ -319,11 +319,11 @@ namespace TivoConsoleAddIn
             {
                 // Completed jobs are not listed. Only active or queued jobs turn on the progress
                 // indicator.
-                if (cs.JobStatus != JobStatus.transfer_complete)
+                if (cs.JobStatus != JobStatus.Complete)
                 {
                     transferFiles.Add(cs);
 
-                    if (cs.JobStatus == JobStatus.active || cs.JobStatus == JobStatus.queued)
+                    if (cs.JobStatus == JobStatus.Active || cs.JobStatus == JobStatus.Waiting)
                         TransferJobsActive = true;
                 }
 
@@ -365,17 +365,17 @@ namespace TivoConsoleAddIn
                 TransferRetryButton.ToolTip = TivoConsoleAddIn.Properties.Resources.retryButtonDefaultToolTip;
                 CancelTransferButton.ToolTip = TivoConsoleAddIn.Properties.Resources.cancelButtonDefaultToolTip;
 
-                // Retry stays enabled only if every selected job is transfer_failed. Cancel stays
-                // enabled only if every selected job is active, queued or transfer_failed. For
+                // Retry stays enabled only if every selected job is Failed. Cancel stays
+                // enabled only if every selected job is Active, Waiting or Failed. For
                 // example, one active job plus one failed job leaves Cancel on and Retry off.
                 foreach (CopyState cs2 in filesTransferStatusTable.SelectedItems)
                 {
-                    if (cs2.JobStatus == JobStatus.active || cs2.JobStatus == JobStatus.queued)
+                    if (cs2.JobStatus == JobStatus.Active || cs2.JobStatus == JobStatus.Waiting)
                     {
                         TransferRetryButton.IsEnabled = false;
                         TransferRetryButton.ToolTip = TivoConsoleAddIn.Properties.Resources.retryButtonDisabledToolTip;
                     }
-                    else if (cs2.JobStatus != JobStatus.transfer_failed)
+                    else if (cs2.JobStatus != JobStatus.Failed)
                     {
                         CancelTransferButton.IsEnabled = false;
                         CancelTransferButton.ToolTip = TivoConsoleAddIn.Properties.Resources.cancelButtonDisabledToolTip;
@@ -454,7 +454,7 @@ namespace TivoConsoleAddIn
 
                 response = m_ri.GetTransferredShows(out err);
 
-                if (err != TivoError.NO_ERROR)
+                if (err != TivoError.NoError)
                 {
                     // The list was already cleared, so on error the tab stays empty, with its
                     // selection lost, until the next successful poll.

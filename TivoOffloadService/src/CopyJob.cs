@@ -65,14 +65,14 @@ namespace TivoOffloadService
                     m_jobState.SourcePath += VIDEO_FORMAT;
                 }
 
-                m_jobState.m_JobStatus = TivoCommon.JobStatus.Waiting;
-                m_jobState.ErrorCode = TivoCommon.TivoError.None;
+                m_jobState.JobStatus = TivoCommon.JobStatus.Waiting;
+                m_jobState.ErrorCode = TivoCommon.TivoError.NoError;
 
                 m_jobState.TimeEnqueued = GetTimeStamp();
 
                 // If the proposed destination already exists, a randomized name is chosen here, at
                 // enqueue time.
-                m_jobState.FileName = CheckFileName(file.ProposedDestination);
+                m_jobState.DestinationPath = CheckFileName(file.ProposedDestination);
             }
             catch (Exception ex)
             {
@@ -191,7 +191,7 @@ namespace TivoOffloadService
                 if (resp != null && resp.StatusCode == HttpStatusCode.OK)
                 {
                     m_jobQueue.ChangeJobStatus(this, TivoCommon.JobStatus.Active);
-                    m_jobState.ErrorCode = TivoCommon.TivoError.None;
+                    m_jobState.ErrorCode = TivoCommon.TivoError.NoError;
                     //Create file from response stream
                     string name = Path.GetRandomFileName();
 
@@ -587,7 +587,7 @@ namespace TivoOffloadService
                             "URL: " + State.SourcePath + "\n" +
                             "Progress: " + State.GetPercentComplete() + "%\n";
             s += "Status: " + State.JobStatus.ToString();
-            if (State.ErrorCode != TivoCommon.TivoError.None)
+            if (State.ErrorCode != TivoCommon.TivoError.NoError)
             {
                 s += "Error Code: " + State.ErrorCode.ToString();
             }

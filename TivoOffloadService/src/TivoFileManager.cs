@@ -19,7 +19,7 @@ namespace TivoOffloadService
             lastScanTime = DateTime.Now;
             TivoError error;
             DirectoryScan(out error);
-            if (error != TivoError.NONE)
+            if (error != TivoError.NoError)
             {
                 lastScanTime = DateTime.MinValue;
             }
@@ -27,7 +27,7 @@ namespace TivoOffloadService
 
         public void DirectoryScan(out TivoError error)
         {
-            error = TivoError.NONE;
+            error = TivoError.NoError;
             tivoFiles.Clear();
             DirectoryInfo di = new DirectoryInfo(TivoCommon.TivoCommon.outputDir);
             FileInfo[] fileInfos = di.GetFiles("*.tivo");
@@ -35,7 +35,7 @@ namespace TivoOffloadService
             foreach (FileInfo fileinfo in fileInfos)
             {
                 LocalFile newfile = new LocalFile(fileinfo.FullName, out error);
-                if (error == TivoError.NONE)
+                if (error == TivoError.NoError)
                 {
                     tivoFiles.Add(newfile);
                 }
@@ -76,7 +76,7 @@ namespace TivoOffloadService
 
         public List<LocalFile> GetFileList(out TivoError error)
         {
-            error = TivoError.NONE;
+            error = TivoError.NoError;
 
             DirectoryInfo di = new DirectoryInfo(TivoCommon.TivoCommon.outputDir);
 

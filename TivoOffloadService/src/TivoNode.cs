@@ -126,9 +126,9 @@ namespace TivoOffloadService
         {
             switch (error)
             {
-                case TivoError.SUCCESS:
+                case TivoError.NoError:
                     return (1000 * 60 * 5);
-                case TivoError.TIVO_UNAUTHORIZED:
+                case TivoError.Unauthorized:
                     return (1000 * 60 * 60 * 6); //6 hours
                 case TivoError.TIVO_WEB_ERROR:
                 case TivoError.TIVO_NO_INFO:
@@ -142,7 +142,7 @@ namespace TivoOffloadService
         {
             int nextTimeout;
 
-            TivoError error = TivoError.SUCCESS;
+            TivoError error = TivoError.NoError;
             m_nowPlaying = GetNowPlayingList(out error);
             nextTimeout = GetTimerDelay(error);
 
@@ -397,7 +397,7 @@ namespace TivoOffloadService
                         m_cookie.Domain = this.ip.ToString();
                         log.Debug("Updating sid for " + this.name + ", sid expires " + parsed_cookie.Expires.ToString());
                     }
-                    error = TivoError.SUCCESS;
+                    error = TivoError.NoError;
                     return NowPlayingParser.ParseTivoXML(resp, this);
                 }
                 log.Error("Request to " + url + " failed.  No response.");
@@ -415,7 +415,7 @@ namespace TivoOffloadService
                         resp = (HttpWebResponse)((WebException)ex).Response;
                         if (((HttpWebResponse)((WebException)ex).Response).StatusCode == HttpStatusCode.Unauthorized)
                         {
-                            error = TivoError.TIVO_UNAUTHORIZED;
+                            error = TivoError.Unauthorized;
                             log.Error("Request to " + url + " failed.\nUnauthorized access, check your Media Access Key.");
                             return null;
                         }

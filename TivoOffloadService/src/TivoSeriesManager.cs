@@ -60,7 +60,7 @@ namespace TivoOffloadService
             {
                 id = tivoinfo.Id;
                 showsList = remote.GetNowPlaying(id, out error);
-                if (error == TivoError.NONE)
+                if (error == TivoError.NoError)
                 {
                     m_Shows.AddRange(showsList);
                 }
@@ -179,7 +179,7 @@ namespace TivoOffloadService
                                 {
                                     log.Debug("Show is new, will setup a transfer! " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle);
                                     // this is new now, send it to the queue
-                                    if (show.CustomIcon == CustomIcon.ctRecording)
+                                    if (show.CustomIcon == CustomIcon.RECORDING)
                                     {
                                         log.Debug("Show " + ts.SeriesTitle + " (" + ts.SeriesId + ") - Episode Title: " + show.EpisodeTitle + " has recording in progress, skipping for now.");
                                     }

@@ -109,7 +109,7 @@ namespace TivoPublisher
 				TivoError err;
 				shows = ri.GetTransferredShows(out err);
 
-				if(err != TivoError.NO_ERROR)
+				if(err != TivoError.NoError)
 				{
 					return new ArrayList();
 				}
