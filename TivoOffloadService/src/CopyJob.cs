@@ -27,7 +27,7 @@ namespace TivoOffloadService
 
         public const int MAX_FAILS = 10;
         /// <summary>
-        /// Only stored here; nothing in this class increments it or compares it to MAX_FAILS.
+        /// JobQueue counts a job's tries here and fails the job after MAX_FAILS of them.
         /// </summary>
         private int m_failCount;
         public int FailCount

@@ -205,7 +205,6 @@ namespace TivoOffloadService
              */
             if (String.IsNullOrEmpty(retVal.name))
             {
-                HpAppLog log = new HpAppLog(TivoCommon.TivoCommon.GetServiceName());
                 retVal.name = "DVR-" + retVal.identity.Substring(retVal.identity.Length - 4);
             }
             return retVal;

@@ -90,7 +90,7 @@ namespace TivoOffloadService
 
         private BackgroundWorker StartCopyWorker()
         {
-            BackgroundWorker worker = new BackgroundWorker(); ;
+            BackgroundWorker worker = new BackgroundWorker();
             worker.WorkerSupportsCancellation = true;
 
             worker.DoWork +=
@@ -115,7 +115,7 @@ namespace TivoOffloadService
             }
 
             // If the tivo node says we're good to go, then run the job.
-            while (job.FailCount < 10)
+            while (job.FailCount < CopyJob.MAX_FAILS)
             {
             // Up to 10 tries of DEFAULT_TIVO_WAIT each, about 10 minutes worst case, before the
             // job fails.
@@ -172,7 +172,7 @@ namespace TivoOffloadService
                             job.FailCount = 0;
                             // A copy that leaves the job Waiting is retried up to 10 times, one
                             // minute apart, and then fails.
-                            while (job.Status == JobStatus.Waiting && job.FailCount < 10)
+                            while (job.Status == JobStatus.Waiting && job.FailCount < CopyJob.MAX_FAILS)
                             {
                                 job.PerformCopy(m_parentNode);
                                 if (job.Status == JobStatus.Waiting)

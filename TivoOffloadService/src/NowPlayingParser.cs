@@ -93,7 +93,7 @@ namespace TivoOffloadService
         /// Parses the hex string (from the Item/Details xml tag) 
         /// and converts it to a C# DateTime value, storing it in the Capture Date on the TivoFile object passed to it
         /// </summary>
-        public static void TivoCaptureDate2W3C(String captureDate, TivoCommon.RemoteFile rf)
+        public static void ParseCaptureDate(String captureDate, TivoCommon.RemoteFile rf)
         {
             try
             {
@@ -255,7 +255,7 @@ namespace TivoOffloadService
 
             if (Details.SelectSingleNode("tivo:CaptureDate", nsmgr) != null)
             {
-                TivoCaptureDate2W3C(Details.SelectSingleNode("tivo:CaptureDate", nsmgr).InnerXml, rf);
+                ParseCaptureDate(Details.SelectSingleNode("tivo:CaptureDate", nsmgr).InnerXml, rf);
             }
 
             if (Details.SelectSingleNode("tivo:Duration", nsmgr) != null)

@@ -93,7 +93,7 @@ namespace TivoOffloadService
             GetNowPlayingList();
         }
 
-        private void DiscoveryPacketTimer_Elapsed(object sender, ElapsedEventArgs e)
+        private void NowPlayingTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             GetNowPlayingList();
         }
@@ -115,7 +115,7 @@ namespace TivoOffloadService
                 {
                     nowPlayingTimer = new System.Timers.Timer(1);
                     nowPlayingTimer.AutoReset = false;
-                    nowPlayingTimer.Elapsed += new ElapsedEventHandler(DiscoveryPacketTimer_Elapsed);
+                    nowPlayingTimer.Elapsed += new ElapsedEventHandler(NowPlayingTimer_Elapsed);
                 }
                 nowPlayingTimer.Interval = 1;
                 nowPlayingTimer.Start();
@@ -153,7 +153,7 @@ namespace TivoOffloadService
                 {
                     nowPlayingTimer = new System.Timers.Timer(nextTimeout);
                     nowPlayingTimer.AutoReset = false;
-                    nowPlayingTimer.Elapsed += new ElapsedEventHandler(DiscoveryPacketTimer_Elapsed);
+                    nowPlayingTimer.Elapsed += new ElapsedEventHandler(NowPlayingTimer_Elapsed);
                 }
                 if (!m_terminated)
                 {
@@ -334,12 +334,12 @@ namespace TivoOffloadService
                     {
                         // Closed in the finally below.
                         resp = (HttpWebResponse)((WebException)ex).Response;
-                        if (((HttpWebResponse)((WebException)ex).Response).StatusCode == HttpStatusCode.Unauthorized)
+                        if (resp.StatusCode == HttpStatusCode.Unauthorized)
                         {
                             log.Error("CheckMAK: Request to " + url + " failed.\nUnauthorized access, check your Media Access Key.  MAK is invalid, returning Invalid.");
                             return MAKState.Invalid;
                         }
-                        log.Error("CheckMAK: Request to " + url + "\nReturned http status " + ((HttpWebResponse)((WebException)ex).Response).StatusCode + "\n");
+                        log.Error("CheckMAK: Request to " + url + "\nReturned http status " + resp.StatusCode + "\n");
                         return MAKState.Error;
                     }
                     else
@@ -413,13 +413,13 @@ namespace TivoOffloadService
                     {
                         // Closed in the finally below.
                         resp = (HttpWebResponse)((WebException)ex).Response;
-                        if (((HttpWebResponse)((WebException)ex).Response).StatusCode == HttpStatusCode.Unauthorized)
+                        if (resp.StatusCode == HttpStatusCode.Unauthorized)
                         {
                             error = TivoError.Unauthorized;
                             log.Error("Request to " + url + " failed.\nUnauthorized access, check your Media Access Key.");
                             return null;
                         }
-                        log.Error("Request to " + url + "\nReturned http status " + ((HttpWebResponse)((WebException)ex).Response).StatusCode);
+                        log.Error("Request to " + url + "\nReturned http status " + resp.StatusCode);
                         error = TivoError.TIVO_WEB_ERROR;
                         return null;
                     }

@@ -27,10 +27,9 @@ namespace TivoOffloadService
             {
                 //we only return the device type in compatibility mode after authentication..
                 //see TivoLIB CheckMAK() - GetDeviceSetupMode()
-                if (tn.platform == 0)
+                if (tn.platform == TivoNode.TivoPlatformType.TIVO)
                 {
-                    // Only nodes with platform 0 are exposed; any other platform value is skipped
-                    // silently.
+                    // Only TiVo nodes are exposed; any other platform is skipped silently.
                     TivoDvr tvr = new TivoDvr();
                     //populate the TiVo object with relevant information
                     tvr.Id = tn.identity;
@@ -116,18 +115,18 @@ namespace TivoOffloadService
         {
             // This reads the stored (encrypted) registry value, so only presence is tested, not
             // whether it decrypts.
-            string mak = (string)HPCommon.RegistryHelper.GetStringValue(
+            string mak = HPCommon.RegistryHelper.GetStringValue(
                 "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
-                "MediaAccessKey", (string)null);
+                "MediaAccessKey", null);
             return ((mak != null) && (mak.Length > 0));
         }
 
         public string GetMAK()
         {
             // Returns the encrypted form as stored, or null when absent; it is not decrypted here.
-            return (string)HPCommon.RegistryHelper.GetStringValue(
+            return HPCommon.RegistryHelper.GetStringValue(
                 "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
-                "MediaAccessKey", (string)null);
+                "MediaAccessKey", null);
         }
 
         //returns a RemoteFile object, which identifies the
@@ -288,12 +287,11 @@ namespace TivoOffloadService
             // If the makState is Refresh, force a re-check with a node.
             if (svc.makState == MAKState.Refresh || svc.makState == MAKState.Unknown)
             {
-                // Only the first node with platform 0 is asked; with none, the state stays Refresh
-                // or Unknown.
+                // Only the first TiVo node is asked; with none, the state stays Refresh or Unknown.
                 List<TivoNode> nodes = TivoNodeListManager.GetInstance().GetNodes();
                 foreach (TivoNode node in nodes)
                 {
-                    if (node.platform == 0)
+                    if (node.platform == TivoNode.TivoPlatformType.TIVO)
                     {
                         svc.makState = node.CheckMAK();
                         log.Debug("Refresh Requested by UI, MAK State is " + svc.makState);

@@ -194,8 +194,8 @@ namespace TivoOffloadService
         {
             try
             {
-                IApplicationFolder moo = m_whs.GetApplicationFolder(TivoCommon.TivoCommon.folderGuid);
-                if (moo == null)
+                IApplicationFolder appFolder = m_whs.GetApplicationFolder(TivoCommon.TivoCommon.folderGuid);
+                if (appFolder == null)
                 {
                     m_whs.CreateApplicationFolder(TivoCommon.TivoCommon.folderGuid, "TivoOffloadTemp");
                 }

@@ -91,7 +91,6 @@ namespace TivoOffloadService
 
         private List<RemoteFile> GetAllEpisodesInSeriesFromDVR(TivoSeries ts)
         {
-            List<RemoteFile> allShows = new List<RemoteFile>();
             return GetAllEpisodesInSeries(ts, m_Shows);
         }
 

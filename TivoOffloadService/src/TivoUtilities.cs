@@ -106,21 +106,21 @@ namespace TivoOffloadService
         }
         public static string ReadMAKFromRegistry()
         {
-            string cryptedMAK = (string)RegistryHelper.GetStringValue(
+            string cryptedMAK = RegistryHelper.GetStringValue(
             "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
             "MediaAccessKey", string.Empty);
-            return RegRead(cryptedMAK);
+            return DecryptMAK(cryptedMAK);
         }
 
         public static void SetMAKInRegistry(string unencryptedMAK)
         {
-            string strCryptedMAK = RegWrite(unencryptedMAK);
+            string strCryptedMAK = EncryptMAK(unencryptedMAK);
             RegistryHelper.SetStringValue(
                 "Software\\MellaDor\\IXVEVO MediaSmart Server\\TivoOffload",
                 "MediaAccessKey", strCryptedMAK);
         }
 
-        private static string RegWrite(string inStr)
+        private static string EncryptMAK(string inStr)
         {
             // Null or empty is stored as it is, without encryption.
             if (string.IsNullOrEmpty(inStr)) { return inStr; }
@@ -154,7 +154,7 @@ namespace TivoOffloadService
             }
         }
 
-        private static string RegRead(string inStr)
+        private static string DecryptMAK(string inStr)
         {
             if (string.IsNullOrEmpty(inStr)) { return inStr; }
             try
