@@ -51,13 +51,13 @@ namespace TivoPublisher
 		/// </summary>
 		public TivoConnect()
 		{
-			TivoPublishHelper.FormatStruct best_buy_1 = new TivoPublishHelper.FormatStruct("audio/mpeg", "MPEG Audio");
-			TivoPublishHelper.FormatStruct best_buy_2 = new TivoPublishHelper.FormatStruct("image/jpeg", "JPEG Image");
-			TivoPublishHelper.FormatStruct best_buy_3 = new TivoPublishHelper.FormatStruct(TivoConnect.MIME_TIVO_MPEG2, "TiVo MPEG2");
+			TivoPublishHelper.FormatStruct mpegAudio = new TivoPublishHelper.FormatStruct("audio/mpeg", "MPEG Audio");
+			TivoPublishHelper.FormatStruct jpegImage = new TivoPublishHelper.FormatStruct("image/jpeg", "JPEG Image");
+			TivoPublishHelper.FormatStruct tivoMpeg2 = new TivoPublishHelper.FormatStruct(TivoConnect.MIME_TIVO_MPEG2, "TiVo MPEG2");
 
-			supportedAudioTypes.Add(best_buy_1);
-			supportedImageTypes.Add(best_buy_2);
-			supportedVideoTypes.Add(best_buy_3);
+			supportedAudioTypes.Add(mpegAudio);
+			supportedImageTypes.Add(jpegImage);
+			supportedVideoTypes.Add(tivoMpeg2);
 		}
 
 		/// <summary>
@@ -206,14 +206,14 @@ namespace TivoPublisher
 
 			// An ItemCount of -1 means no limit, so finish is only an end bound when a count was
 			// given.
-			if (requestedItemCount != -1)
+			if (requestedItemCount != TivoPublishHelper.ITEM_COUNT_UNLIMITED)
 			{
 				finish = finish + startIndex;
 			}
 
 			returnedShowCount = 0;
 			int i;
-			for (i = startIndex; i < shows.Count && (i < finish || requestedItemCount == -1); i++)
+			for (i = startIndex; i < shows.Count && (i < finish || requestedItemCount == TivoPublishHelper.ITEM_COUNT_UNLIMITED); i++)
 			{
 				el.AppendChild(GetTivoItemXml(shows[i] as LocalFile, doc, context));
 			}
@@ -339,9 +339,9 @@ namespace TivoPublisher
 		{
 			NameValueCollection reqParams = context.Request.Params;
 			string container = string.Empty;
-			int itemCount = -1;
+			int itemCount = TivoPublishHelper.ITEM_COUNT_UNLIMITED;
 			string anchorItem = string.Empty;
-			int anchorOffset = 0;
+			int anchorOffset = TivoPublishHelper.ANCHOR_OFFSET_DEFAULT;
 
 			int returnedShowCount = 0;
 			int startIndex = 0;
@@ -599,15 +599,15 @@ namespace TivoPublisher
 			customIcon.AppendChild(acceptsParams);
 
 			XmlElement urlIcon = doc.CreateElement("Url");
-			// Every show gets the same fixed icon URN, the value of TIVO_GREEN_ICON.
-			urlIcon.InnerText = "urn:tivo:image:save-until-i-delete-recording";
+			// Every show gets the same fixed icon URN.
+			urlIcon.InnerText = TIVO_GREEN_ICON;
 			customIcon.AppendChild(urlIcon);
 
 			XmlElement tivoDetail = doc.CreateElement("TiVoVideoDetails");
 			links.AppendChild(tivoDetail);
 
 			XmlElement tivoUrl = doc.CreateElement("Url");
-			tivoUrl.InnerText = BuildVideoDetailsUrl(show, context.Request.Url.Host); ; // need Url encoding here
+			tivoUrl.InnerText = BuildVideoDetailsUrl(show, context.Request.Url.Host); // need Url encoding here
 			tivoDetail.AppendChild(tivoUrl);
 
 			XmlElement tivoType = doc.CreateElement("ContentType");
