@@ -319,10 +319,10 @@ namespace CommandLineInterface
                 return -1;
             }
 
-            foreach (var evt in lst)
+            foreach (var recording in lst)
             {
                 Console.WriteLine("----------------------------------------------------");
-                Console.WriteLine(evt.ToString());
+                Console.WriteLine(recording.ToString());
             }
             Console.WriteLine("----------------------------------------------------");
             return 0;
@@ -340,9 +340,9 @@ namespace CommandLineInterface
                 Console.WriteLine("---------------------------------------------------");
                 Console.WriteLine("TiVo:   <NAME> :  <Unique ID>  :  <IP Address>  ");
                 Console.WriteLine("---------------------------------------------------");
-                foreach (TivoDvr foo in Dvrs)
+                foreach (TivoDvr dvr in Dvrs)
                 {
-                    Console.WriteLine(foo.ToString());
+                    Console.WriteLine(dvr.ToString());
                 }
                 return Dvrs.Count;
 
