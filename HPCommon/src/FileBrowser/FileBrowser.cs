@@ -92,4 +92,14 @@ namespace FileBrowser
 
     }
 
+    public interface IFileInfoProvider2 : IFileInfoProvider
+    {
+        ShellDll.IStream GetFileInfo(ShellDll.ShellItem item);
+        Stream GetFileStream(ShellDll.ShellItem item);
+    }
+
+    public interface IDirectoryInfoProvider2 : IDirInfoProvider
+    {
+        ShellDll.IStorage GetDirInfo(ShellDll.ShellItem item);
+    }
 }

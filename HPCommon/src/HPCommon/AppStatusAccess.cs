@@ -303,8 +303,7 @@ namespace HPCommon {
                     m_lastRunMessages = new ArrayList();
                     foreach (XmlNode message in nodeList)
                     {
-                        string tmp = message.InnerText;
-                        m_lastRunMessages.Add(tmp);
+                        m_lastRunMessages.Add(message.InnerText);
                     }
                     m_lastRunExtras = new ArrayList();
                     XmlNode extraNode = doc.SelectSingleNode("MediaSmartServer_Status/LastRun/ExtraInfo");

@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
 
 namespace HPCommon
@@ -44,17 +43,4 @@ namespace HPCommon
         Right = 2
     }
 
-}
-namespace FileBrowser
-{
-    public interface IFileInfoProvider2 : IFileInfoProvider
-    {
-        ShellDll.IStream GetFileInfo(ShellDll.ShellItem item);
-        Stream GetFileStream(ShellDll.ShellItem item);
-    }
-
-    public interface IDirectoryInfoProvider2 : IDirInfoProvider
-    {
-        ShellDll.IStorage GetDirInfo(ShellDll.ShellItem item);
-    }
 }

@@ -89,7 +89,6 @@ namespace HPCommon
 
         private static int GetValidPortNumber(string fileLoc)
         {
-            HpAppLog log = new HpAppLog("TwonkyConfigParser");
             string portLine;
             StreamReader sr = null;
             try
@@ -114,7 +113,7 @@ namespace HPCommon
             }
             catch (Exception e)
             {
-                log.Error(e.Message);
+                myLog.Error(e.Message);
                 return TWONKY_DEFAULT_PORT;
             }
             finally
@@ -125,7 +124,7 @@ namespace HPCommon
                     sr.Close();
                 }
             }
-            log.Warn("no port info found, using default twonky port: " + TWONKY_DEFAULT_PORT);
+            myLog.Warn("no port info found, using default twonky port: " + TWONKY_DEFAULT_PORT);
             return TWONKY_DEFAULT_PORT;
         }
 

@@ -49,7 +49,6 @@ namespace HPCommon.Messaging {
             /// FromXml reads this layout back.
             /// </summary>
             public override string ToString() {
-                ServerCommand cmd = this;
                 string s = string.Empty;
                 try {
                     MemoryStream memStream = new MemoryStream();
@@ -63,22 +62,22 @@ namespace HPCommon.Messaging {
                     writer.WriteStartElement("", "ServerCommand", "");
 
                     // A null TargetApp leaves the attribute value empty.
-                    writer.WriteAttributeString("targetApp", cmd.TargetApp);
+                    writer.WriteAttributeString("targetApp", TargetApp);
 
                     writer.WriteStartElement("", "Command", "");
-                    writer.WriteString(cmd.Command);
+                    writer.WriteString(Command);
                     writer.WriteEndElement();
 
                     writer.WriteStartElement("", "Parameters", "");
                     // A NameValueCollection key with several values is written once, with the
                     // values joined by commas, and reads back as a single value.
-                    foreach (string key in cmd.Parameters.Keys) {
+                    foreach (string key in Parameters.Keys) {
                         writer.WriteStartElement("", "Param", "");
                         writer.WriteStartElement("", "Name", "");
                         writer.WriteString(key);
                         writer.WriteEndElement();
                         writer.WriteStartElement("", "Value", "");
-                        writer.WriteString(cmd.Parameters[key]);
+                        writer.WriteString(Parameters[key]);
                         writer.WriteEndElement();
                         writer.WriteEndElement();
                     }
