@@ -425,7 +425,7 @@ namespace TivoConsoleAddIn
             TimerClock.Interval = new TimeSpan(0, 0, 1);
         }
 
-        /* TRANSFERRED FILES CODE *******************************************************/
+        /* LOCAL FILES CODE *******************************************************/
 
         public ObservableCollection<LocalFile> LocalFiles
         {
@@ -450,9 +450,7 @@ namespace TivoConsoleAddIn
                 localFiles.Clear();
 
                 TivoError err;
-                var response = new List<LocalFile>();
-
-                response = m_ri.GetTransferredShows(out err);
+                var response = m_ri.GetTransferredShows(out err);
 
                 if (err != TivoError.NoError)
                 {
