@@ -72,7 +72,7 @@ namespace TivoOffloadService
             try
             {
                 AppDomain currentDomain = AppDomain.CurrentDomain;
-                AssemblyBuilder assemblyBuilder = currentDomain.DefineDynamicAssembly(new System.Reflection.AssemblyName("HPCommon"), AssemblyBuilderAccess.Run);
+                currentDomain.DefineDynamicAssembly(new System.Reflection.AssemblyName("HPCommon"), AssemblyBuilderAccess.Run);
                 AssemblyResolver assemblyResolver = currentDomain.CreateInstanceAndUnwrap("HPCommon", typeof(AssemblyResolver).ToString()) as AssemblyResolver;
                 assemblyResolver.AddWHSPaths();
                 currentDomain.AssemblyResolve += new ResolveEventHandler(assemblyResolver.Resolve);
@@ -261,7 +261,6 @@ namespace TivoOffloadService
             udpListener.EnableBroadcast = true;
             while (true)
             {
-                receiveBytes = null;
                 receiveBytes = udpListener.Receive(ref tivoSender);
                 string TivoResponse = Encoding.ASCII.GetString(receiveBytes);
 

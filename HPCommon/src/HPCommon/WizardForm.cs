@@ -246,7 +246,7 @@ namespace HPCommon
             m_finishButton.Enabled = (flags & WizardButton.DisabledFinish) == 0;
             m_finishButton.Visible = (flags & WizardButton.Finish) == WizardButton.Finish || (flags & WizardButton.DisabledFinish) == WizardButton.DisabledFinish;
             m_cancelButton.Enabled = (flags & WizardButton.DisabledCancel) == 0;
-            AcceptButton = m_finishButton.Visible ? (IButtonControl) m_finishButton : (IButtonControl) m_nextButton;
+            AcceptButton = m_finishButton.Visible ? m_finishButton : m_nextButton;
         }
     }
 
