@@ -8,6 +8,7 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 mkdir -p run/test-registry
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$PWD/run/test-registry"
+dotnet build TivoOffload.slnx
 dotnet test TivoOffload.slnx "$@" 2>&1 | tee run/test.log
 status=${PIPESTATUS[0]}
 sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\),.*/\2 passed, \1 failed/p' run/test.log
